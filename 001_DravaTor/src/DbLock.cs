@@ -1,0 +1,104 @@
+namespace DravaTor
+{
+    using System;
+    using System.Threading;
+
+    /// <summary>
+    /// Per-form edit lock stored in stables_lock, one row for each form.
+    /// </summary>
+    public class DbLock
+    {
+        private int form;
+        private System.NETGeniumUser user;
+        private DbConnection conn;
+        private int id = 0;
+        public DateTime Date = DateTime.MinValue;
+        public string LoginName = "";
+
+        public DbLock(int form, System.NETGeniumUser user, DbConnection conn)
+        {
+            this.form = form;
+            this.user = user;
+            this.conn = conn;
+        }
+
+        public bool IsLocked()
+        {
+            bool flag = false;
+            this.Date = DateTime.MinValue;
+            this.LoginName = "";
+            DbCommand cmd = new DbCommand(this.conn);
+            // The read and the claim share one transaction, so the check and the set happen
+            // together.
+            cmd.Transaction = this.conn.BeginTransaction();
+            try
+            {
+                cmd.CommandText = "SELECT id, lock, date, loginname FROM stables_lock WHERE form = " + this.form;
+                DbDataReader reader = cmd.ExecuteReader();
+                if (reader.Read())
+                {
+                    this.id = (int) reader["id"];
+                    flag = Parser.ToBool(reader["lock"]);
+                    if (reader["date"] != DBNull.Value)
+                    {
+                        this.Date = (DateTime) reader["date"];
+                    }
+                    this.LoginName = reader["loginname"].ToString();
+                }
+                reader.Close();
+                // When the lock is free, it is taken for this user, creating the row on first use.
+                if (!flag)
+                {
+                    DataSaver saver = new DataSaver("stables_lock", this.id, cmd);
+                    if (this.id == 0)
+                    {
+                        saver.Add("form", this.form);
+                    }
+                    saver.Add("lock", true.ToString());
+                    saver.Add("date", DateTime.Now);
+                    saver.Add("loginname", this.user.LoginName);
+                    this.id = saver.Execute();
+                }
+                cmd.Transaction.Commit();
+            }
+            catch
+            {
+                cmd.Transaction.Rollback();
+                flag = true;
+            }
+            cmd.Dispose();
+            return flag;
+        }
+
+        /// <summary>
+        /// Releases the lock regardless of who holds it.
+        /// </summary>
+        public void Unlock()
+        {
+            DbCommand cmd = new DbCommand("UPDATE stables_lock SET lock = 'False' WHERE form = " + this.form, this.conn);
+            cmd.ExecuteNonQuery();
+            cmd.Dispose();
+        }
+
+        /// <summary>
+        /// Polls every 100 ms; after the given number of seconds (ten polls per second) it throws a
+        /// localized message naming the holder and the lock time.
+        /// </summary>
+        public void WaitForReady(int throwExceptionAfterNumberOfSeconds)
+        {
+            int num = 0;
+            int num2 = throwExceptionAfterNumberOfSeconds * 10;
+            while (this.IsLocked())
+            {
+                // A value of 0 or less never reaches num2 after the first wait, so the loop waits
+                // with no limit.
+                if (num == num2)
+                {
+                    throw new Exception(string.Format(this.user.dictionary["DbLock"], this.user.FormatDateTime(this.Date, this.Date.Date != DateTime.Today, true, true, true), "<b>" + this.LoginName + "</b>"));
+                }
+                Thread.Sleep(100);
+                num++;
+            }
+        }
+    }
+}
