@@ -11,7 +11,7 @@ namespace DravaTor {
 	using System.Data;
 	using System.Data.SqlClient;
 	using System.IO;
-	using FirebirdSql.Data.Firebird;
+	using FirebirdSql.Data.FirebirdClient;
 
 	public class DbCommand {
 		private DbConnection conn;
@@ -229,7 +229,15 @@ namespace DravaTor {
 	public class DbCommit {
 	}
 
-	public class DbConnection {
+	public enum DbDriver { SqlServer, Firebird, DataView }
+
+	public class PrintingProcess {
+	}
+
+	public class ClientEvents {
+	}
+
+	public class DbConnection : IDisposable {
 		private string cs;
 		private string charset;
 		private string collation;
@@ -259,7 +267,7 @@ namespace DravaTor {
 					}
 				}
 			}
-			return DbDriver.Sql;
+			return DbDriver.SqlServer;
 		}
 
 		public DbConnection() { Init(Parser.ToString(Config.AppSettings("ConnectionString"))); }
@@ -301,7 +309,7 @@ namespace DravaTor {
 			// cs keeps the trimmed original, including driver and log keys, while the provider
 			// gets only the rebuilt pairs.
 			cs = connectionString;
-			driver = DbDriver.Sql;
+			driver = DbDriver.SqlServer;
 			collation = charset = null;
 			// Parts must split into exactly one key and one value, so a value that itself holds
 			// '=' is dropped. Keys are lowercased before matching and before being passed on.
@@ -468,7 +476,7 @@ namespace DravaTor {
 			}
 			// sp_tables returns two leading columns before the table name; removing them puts the
 			// name at index 0 for both engines.
-			if(driver == DbDriver.Sql) for(int i = 0; i < 2; i++) table.Columns.RemoveAt(0);
+			if(driver == DbDriver.SqlServer) for(int i = 0; i < 2; i++) table.Columns.RemoveAt(0);
 			table.Columns[0].ColumnName = "name";
 			// Names are trimmed and lowercased so both engines compare alike.
 			foreach(DataRow row in table.Rows) row[0] = row[0].ToString().Trim().ToLower();

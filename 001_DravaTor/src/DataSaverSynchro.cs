@@ -168,6 +168,25 @@ namespace DravaTor
 			return ret;
 		}
 
+		/// <summary>
+		/// Whether Save and Delete write the form's _history table; starts from the form's own
+		/// denyhistory setting.
+		/// </summary>
+		public bool UpdateHistory {
+			get {
+				return !denyHistory;
+			}
+
+			set {
+				denyHistory = !value;
+			}
+		}
+
+		public int Save(DbCommand cmd)
+		{
+			return Save(new DravaTorUser(), cmd);
+		}
+
 		public int Save(DravaTorUser user, string ngRootPath)
 		{
 			return Save(user, ngRootPath, null);

@@ -11,7 +11,7 @@ namespace DravaTor
     {
         private DbDriver driver;
         private System.Data.SqlClient.SqlDataAdapter da;
-        private FirebirdSql.Data.Firebird.FbDataAdapter da3;
+        private FirebirdSql.Data.FirebirdClient.FbDataAdapter da3;
 
         public DbDataAdapter(string selectCommandText, DbConnection selectConnection)
         {
@@ -21,7 +21,7 @@ namespace DravaTor
                 case DbDriver.Firebird:
                     // Firebird gets the command text passed through DbName.FbCommand first, while
                     // SQL Server gets it unchanged.
-                    this.da3 = new FirebirdSql.Data.Firebird.FbDataAdapter(DbName.FbCommand(selectCommandText), selectConnection.FbConnection);
+                    this.da3 = new FirebirdSql.Data.FirebirdClient.FbDataAdapter(DbName.FbCommand(selectCommandText), selectConnection.FbConnection);
                     break;
 
                 default:
@@ -36,7 +36,7 @@ namespace DravaTor
             switch (this.driver)
             {
                 case DbDriver.Firebird:
-                    this.da3 = new FirebirdSql.Data.Firebird.FbDataAdapter(cmd.FbCommand);
+                    this.da3 = new FirebirdSql.Data.FirebirdClient.FbDataAdapter(cmd.FbCommand);
                     break;
 
                 default:

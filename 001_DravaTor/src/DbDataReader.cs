@@ -11,7 +11,7 @@ namespace DravaTor
         private int n;
         private DbCommand cmd;
         private System.Data.SqlClient.SqlDataReader dr;
-        private FirebirdSql.Data.Firebird.FbDataReader dr3;
+        private FirebirdSql.Data.FirebirdClient.FbDataReader dr3;
         /// <summary>
         /// Timing starts before the query executes, so the logged duration covers execution as well
         /// as reading.
@@ -132,7 +132,7 @@ namespace DravaTor
         /// Gives access to the driver-specific reader; returns null when the driver is not
         /// Firebird.
         /// </summary>
-        internal FirebirdSql.Data.Firebird.FbDataReader FbDataReader
+        internal FirebirdSql.Data.FirebirdClient.FbDataReader FbDataReader
         {
             get
             {

@@ -9,13 +9,13 @@ namespace DravaTor
     public class DbLock
     {
         private int form;
-        private System.NETGeniumUser user;
+        private System.DravaTorUser user;
         private DbConnection conn;
         private int id = 0;
         public DateTime Date = DateTime.MinValue;
         public string LoginName = "";
 
-        public DbLock(int form, System.NETGeniumUser user, DbConnection conn)
+        public DbLock(int form, System.DravaTorUser user, DbConnection conn)
         {
             this.form = form;
             this.user = user;

@@ -659,7 +659,7 @@ namespace DravaTor
 	{
 		private DbDriver driver;
 		private System.Data.SqlClient.SqlTransaction trans;
-		private FirebirdSql.Data.Firebird.FbTransaction trans3;
+		private FirebirdSql.Data.FirebirdClient.FbTransaction trans3;
 
 		public DbTransaction(DbConnection conn, IsolationLevel iso)
 		{
@@ -722,7 +722,7 @@ namespace DravaTor
 			get { return trans; }
 		}
 
-		internal FirebirdSql.Data.Firebird.FbTransaction FbTransaction
+		internal FirebirdSql.Data.FirebirdClient.FbTransaction FbTransaction
 		{
 			get { return trans3; }
 		}

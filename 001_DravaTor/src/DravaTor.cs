@@ -79,6 +79,8 @@ namespace DravaTor {
 		}
 	}
 
+	internal enum Token { Add, Sub, Mul, Div, Mod, LP, RP, Null, Error, String, Double }
+
 	public class LexicalAnalyzer {
 		private System.NETGeniumDictionary dictionary;
 		private Token token;
@@ -329,6 +331,7 @@ namespace DravaTor {
 				// A name must be followed by a parenthesised argument; the argument is evaluated
 				// at once, and only its constant result is kept in the tree.
 				case Token.String:
+					string function=identifier;
 					token=NextToken();
 					if (token!=Token.LP)
 						throw new Exception(dictionary.Join(" ",dictionary["LA_LeftParenthesisExpected"],"("+text+")"));
@@ -341,7 +344,7 @@ namespace DravaTor {
 							throw new Exception(dictionary.Join(" ",dictionary["LA_RightParenthesisExpected"],"("+text+")"));
 					}
 					token=NextToken();
-					switch (identifier.ToLower()) {
+					switch (function.ToLower()) {
 						case "abs":
 							return new CNumNode(Math.Abs(node.Eval()));
 						case "arccos":
@@ -376,7 +379,7 @@ namespace DravaTor {
 							return new CNumNode(Math.Tan(node.Eval()));
 					}
 					// Any other name fails only after its argument has been parsed.
-					throw new Exception(string.Format(dictionary["LA_UnknownFunction"],identifier));
+					throw new Exception(string.Format(dictionary["LA_UnknownFunction"],function));
 				default:
 					throw new Exception(dictionary.Join(" ",dictionary["LA_SyntaxError"],"("+text+")"));
 			}
@@ -452,7 +455,7 @@ namespace System {
 		public const int LoginSuccessful=0;
 		public const int LoginFailed=1;
 		public const int LoginFailed_NotEnoughLicences=2;
-		public NETGeniumUser CurrentUser;
+		public DravaTorUser CurrentUser;
 		internal NETGeniumWebService webservice;
 		internal string url;
 
@@ -467,7 +470,7 @@ namespace System {
 					url += "/";
 			}
 			webservice=new NETGeniumWebService(this.url=url);
-			CurrentUser=new NETGeniumUser();
+			CurrentUser=new DravaTorUser();
 		}
 		public int Login(string user, string password, HttpContext context)
 		{
@@ -480,7 +483,7 @@ namespace System {
 			CurrentUser.UpdateCulture();
 			if (result == LoginSuccessful) {
 				// prihlaseni uspesne, aktualizace hodnoty loginname v cookie
-				ArrayList list=NETGeniumUser.Cookie(context);
+				ArrayList list=DravaTorUser.Cookie(context);
 				// The cookie keeps most-recent-first login names joined with '#'; it is rewritten
 				// only when this name is missing or not already first, and the one-month expiry is
 				// renewed only in that case.
@@ -501,7 +504,7 @@ namespace System {
 		{
 			// The stored user is reset so later page links carry no session.
 			webservice.Logout(CurrentUser.session);
-			CurrentUser=new NETGeniumUser();
+			CurrentUser=new DravaTorUser();
 		}
 		/// <summary>
 		/// This overload ends the given session and leaves CurrentUser unchanged.

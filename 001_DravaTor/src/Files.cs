@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 
@@ -366,7 +367,7 @@ namespace DravaTor
 		public static string CreateTempDirectory()
 		{
 			string path;
-			string dir = DravaTor.Config.RootPath + "Temp\\";
+			string dir = Config.RootPath + "Temp\\";
 			int i = 0;
 			if (!Directory.Exists(dir))
 			{

@@ -46,14 +46,14 @@ namespace DravaTor
     protected CNode Right;
     protected string Text;
     protected bool Negative;
-    protected DravaTorDictionary Dictionary;
+    protected System.NETGeniumDictionary Dictionary;
     #endregion
     #region "Constructors"
     public CBNode()
 		{
     }
     
-    public CBNode(CNode L, CNode R, string text, DravaTorDictionary dictionary)
+    public CBNode(CNode L, CNode R, string text, System.NETGeniumDictionary dictionary)
 		{
       Left = L;
       Right = R;

@@ -17,7 +17,7 @@ namespace DravaTor
 			this.language = language;
 			this.driver = driver;
 
-			DravaTorDictionary dictionary = new DravaTorDictionary (language);
+			NETGeniumDictionary dictionary = new NETGeniumDictionary (language);
 			this.and = dictionary ["And"];
 			this.or = dictionary ["Or"];
 

@@ -50,7 +50,7 @@ namespace DravaTorWrapper
                 //args[0]=table args[1]=id args[2]=modified_by
                 list.Add(new KeyValuePair<string,string>(args[3+2*j], args[3+2*j+1]));
             }
-            DbConnection conn = new DbConnection("Data Source=dbserver.example;Initial Catalog=dravator; Trusted_Connection=Yes");
+            DbConnection conn = new DbConnection(Config.AppSettings("ConnectionString") ?? "Data Source=dbserver.example;Initial Catalog=dravator; Trusted_Connection=Yes");
             try
             {
                 conn.Open();
@@ -61,15 +61,16 @@ namespace DravaTorWrapper
                 return 0;
             }
             DbCommand cmd = new DbCommand(conn);
-            DataSaverSynchro saver = new DataSaverSynchro(table, id, conn);
-            // Makes the save also record change history.
-            saver.UpdateHistory = true;
-            foreach (KeyValuePair<string,string> kvp in list)
-            {
-                saver.Add(kvp.Key, (object)kvp.Value);
-            }
             try
             {
+                // An unknown table or field is a database error too.
+                DataSaverSynchro saver = new DataSaverSynchro(table, id, conn);
+                // Makes the save also record change history.
+                saver.UpdateHistory = true;
+                foreach (KeyValuePair<string,string> kvp in list)
+                {
+                    saver.Add(kvp.Key, (object)kvp.Value);
+                }
                 saver.Save(cmd);
             }
             catch (Exception e)

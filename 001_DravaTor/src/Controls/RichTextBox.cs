@@ -8,9 +8,10 @@ using System.Drawing;
 
 namespace DravaTor.Controls
 {
+	public enum Language { ar, cs, de, en, fr }
 
 	[ToolboxData("<{0}:RichTextBox runat=server></{0}:RichTextBox>")]
-	[ToolboxBitmap(typeof(Time), "RichTextBox.bmp")]
+	[ToolboxBitmap(typeof(RichTextBox), "RichTextBox.bmp")]
 	[DefaultProperty("Text")]
 	[ValidationProperty("Text")]
 	public class RichTextBox: WebControl
@@ -87,22 +88,22 @@ namespace DravaTor.Controls
                     {
 
                         case "ar":
-                            return Controls.Language.ar;
+                            return DravaTor.Controls.Language.ar;
 
                         // "cz" is accepted as well as "cs", so both codes give the same language.
                         case "cs":
                         case "cz":
-                            return Controls.Language.cs;
+                            return DravaTor.Controls.Language.cs;
 
                         case "de":
-                            return Controls.Language.de;
+                            return DravaTor.Controls.Language.de;
 
                         case "fr":
-                            return Controls.Language.fr;
+                            return DravaTor.Controls.Language.fr;
 
                         // Any unknown code, and also null, falls back to English.
                         default:
-                            return Controls.Language.en;
+                            return DravaTor.Controls.Language.en;
 
                     }
 
@@ -110,7 +111,7 @@ namespace DravaTor.Controls
                 catch
                 {
 
-                    return Controls.Language.en;
+                    return DravaTor.Controls.Language.en;
 
                 }
 
@@ -416,7 +417,7 @@ namespace DravaTor.Controls
 
                 sb.Append("</td>");
 
-                DravaTorDictionary dic = new DravaTorDictionary(lang);
+                NETGeniumDictionary dic = new NETGeniumDictionary(lang);
 
 // Styles
 

@@ -43,7 +43,7 @@ namespace System
 		internal bool ar;
 		internal bool en;
 		internal CultureInfo culture;
-		internal DravaTorDictionary dictionary;
+		internal NETGeniumDictionary dictionary;
 
 		public DravaTorUser()
 		{
@@ -163,7 +163,7 @@ namespace System
 		internal void InitDictionary()
 		{
 			if (dictionary == null || dictionary.Language != language)
-				dictionary = new DravaTorDictionary(language);
+				dictionary = new NETGeniumDictionary(language);
 		}
 
 // ----------------------------------------------------------------------------
@@ -268,7 +268,7 @@ namespace System
 		{
 			if (value != null && value.ToString().Length != 0)
 			{
-				return DravaTorDictionary.Translate(value.ToString(), language);
+				return NETGeniumDictionary.Translate(value.ToString(), language);
 			}
 			return "";
 		}
@@ -291,7 +291,7 @@ namespace System
 			{
 				separator = separator.Replace('/', '\\');
 				if (separator == ": ") separator = " :";
-				separator = DravaTorDictionary.Unicode_LRE + separator + DravaTorDictionary.Unicode_LRE;
+				separator = NETGeniumDictionary.Unicode_LRE + separator + NETGeniumDictionary.Unicode_LRE;
 			}
 			for (int i = 0; i < value.Length; i++)
 			{
@@ -312,7 +312,7 @@ namespace System
 			{
 				separator = separator.Replace('/', '\\');
 				if (separator == ": ") separator = " :";
-				separator = DravaTorDictionary.Unicode_LRE + separator + DravaTorDictionary.Unicode_LRE;
+				separator = NETGeniumDictionary.Unicode_LRE + separator + NETGeniumDictionary.Unicode_LRE;
 			}
 			for (int i = 0; i < value.Count; i++)
 			{
@@ -567,7 +567,7 @@ namespace System
 								{
 									case "ar":
 										sb.Append(dateTime.ToString("yyyy MMMM", culture));
-										sb.Append(DravaTorDictionary.Unicode_LRE);
+										sb.Append(NETGeniumDictionary.Unicode_LRE);
 										sb.Append(" ");
 										sb.Append(dateTime.ToString("dd"));
 										break;

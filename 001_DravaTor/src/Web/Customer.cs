@@ -165,7 +165,7 @@ namespace DravaTor.Web {
 					ds.Add("ng_uzivatelskejmeno", loginname);
 					ds.Add("ng_heslo", EncryptPassword(password));
 					cmd = new DbCommand(conn);
-					int id = ds.Save(new System.NETGeniumUser(), cmd);
+					int id = ds.Save(new System.DravaTorUser(), cmd);
 					HttpContext.Current.Session["Customer"] = new DbRow("SELECT * FROM " + Table + " WHERE id = " + id, conn);
 					Basket.Customer = id;
 					Basket.Save(cmd);
@@ -203,7 +203,7 @@ namespace DravaTor.Web {
 				ds.Add("ng_email", email);
 				ds.Add("ng_uzivatelskejmeno", loginname);
 				ds.Add("ng_heslo", EncryptPassword(password));
-				int id = ds.Save(new System.NETGeniumUser(), cmd);
+				int id = ds.Save(new System.DravaTorUser(), cmd);
 				HttpContext.Current.Session["Customer"] = new DbRow("SELECT * FROM " + Table + " WHERE id = " + id, conn);
 				Basket.Customer = id;
 				Basket.Save(cmd);
@@ -228,7 +228,7 @@ namespace DravaTor.Web {
 						ds.Add("ng_heslo", EncryptPassword(password = Security.GetTempPassword()));
 						if (parameters.Length != 0 && parameters.Length % 2 == 0) for (int i = 0; i < parameters.Length; i += 2) ds.Add(parameters[i].ToString(), parameters[i + 1]);
 						DbCommand cmd = new DbCommand(conn);
-						ds.Save(new System.NETGeniumUser(), cmd);
+						ds.Save(new System.DravaTorUser(), cmd);
 						cmd.Dispose();
 						retval = true;
 					}
@@ -299,7 +299,7 @@ namespace DravaTor.Web {
 			DataSaverSynchro saver = new DataSaverSynchro(Table, id, conn);
 			for (int i = 1; i < customer.FieldCount; i++) saver.Add(customer.GetName(i), customer.GetValue(i));
 			DbCommand cmd = new DbCommand(conn);
-			ID = id = saver.Save(new System.NETGeniumUser(), cmd);
+			ID = id = saver.Save(new System.DravaTorUser(), cmd);
 			if (register) {
 				HttpContext.Current.Response.Cookies["ID"].Value = Security.Encrypt(id.ToString(), Security.key_File, Security.IV);
 				HttpContext.Current.Response.Cookies["ID"].Expires = DateTime.MaxValue;

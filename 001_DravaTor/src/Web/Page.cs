@@ -29,7 +29,7 @@ namespace DravaTor.Web
 		private const string Validation = "if (!" + ValidationCondition + ") return false; ";
 		private static Regex rTag, rP;
 
-		private DravaTorDictionary dictionary = null;
+		private NETGeniumDictionary dictionary = null;
 
 		public Page()
 		{
@@ -636,7 +636,7 @@ namespace DravaTor.Web
 		public void SetupSearch(HtmlInputText tb, Control bt)
 		{
 			if (dictionary == null)
-				dictionary = new DravaTorDictionary(this.Language);
+				dictionary = new NETGeniumDictionary(this.Language);
 
 			if (pages != null)
 				pages.urlEncode = true;
@@ -806,7 +806,7 @@ namespace DravaTor.Web
 			if (!bt.Page.IsPostBack || !bt.EnableViewState)
 			{
 				if (dictionary == null)
-					dictionary = new DravaTorDictionary(this.Language);
+					dictionary = new NETGeniumDictionary(this.Language);
 
 				StringBuilder sb = new StringBuilder();
 				// The button is disabled after 200 ms, not at once, so its own click can still

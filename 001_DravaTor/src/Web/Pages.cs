@@ -1178,7 +1178,7 @@ if (searchresults)
 			StringBuilder sb = new StringBuilder();
 			int found = 0;
 
-			DravaTorDictionary dictionary = new DravaTorDictionary(user.Language);
+			NETGeniumDictionary dictionary = new NETGeniumDictionary(user.Language);
 			Search search2 = new Search(search, user.Language, DbDriver.DataView);
 			if ((search = search2.Text).Length != 0)
 				{

@@ -1,0 +1,70 @@
+/* DravaTor database for Firebird 3 (isql-fb). The system tables are written as DbStructure.A()
+   in src/DbName.cs defines them, the form tables as DbForm.Create(maxgen, maxgen2) makes them.
+   Column names that Firebird reserves carry the "__" suffix that DbName.FbCommand adds. */
+SET SQL DIALECT 3;
+
+CREATE GENERATOR scompanies_GEN;
+CREATE TABLE scompanies (id int NOT NULL PRIMARY KEY, sortid int DEFAULT NULL, name varchar(250) DEFAULT NULL, catalog varchar(250) DEFAULT NULL, url varchar(250) DEFAULT NULL, restartpassword varchar(250) DEFAULT NULL, templatespassword varchar(250) DEFAULT NULL, synchro varchar(5) DEFAULT NULL, synchropassword varchar(250) DEFAULT NULL, navigator int DEFAULT NULL, elearning int DEFAULT NULL, enablestat varchar(5) DEFAULT NULL, autoreporting varchar(5) DEFAULT NULL, email varchar(250) DEFAULT NULL, smtp varchar(250) DEFAULT NULL, smtpauthentication varchar(5) DEFAULT NULL, smtpauthenticationtype int DEFAULT NULL, smtpaccount varchar(250) DEFAULT NULL, smtppassword varchar(250) DEFAULT NULL, active__ varchar(5) DEFAULT NULL, lastrestart timestamp DEFAULT NULL);
+
+CREATE GENERATOR susers_rights_GEN;
+CREATE TABLE susers_rights (id int NOT NULL PRIMARY KEY, userid int DEFAULT NULL, groupid int DEFAULT NULL);
+
+CREATE GENERATOR stables_GEN;
+CREATE TABLE stables (id int NOT NULL PRIMARY KEY, system varchar(5) DEFAULT NULL, sortid int DEFAULT NULL, app int DEFAULT NULL, name varchar(250) DEFAULT NULL, dbname varchar(50) DEFAULT NULL, indexpid int DEFAULT NULL, denyhistory varchar(5) DEFAULT NULL, javascript varchar(50) DEFAULT NULL, javascript_back varchar(50) DEFAULT NULL, newrecord varchar(5) DEFAULT NULL, nrtype int DEFAULT NULL, nrtext varchar(250) DEFAULT NULL, saveonly varchar(5) DEFAULT NULL, hidesave varchar(5) DEFAULT NULL, hidedelete varchar(5) DEFAULT NULL, hideback varchar(5) DEFAULT NULL, useview varchar(5) DEFAULT NULL, allowdelete varchar(5) DEFAULT NULL, denyonafterload varchar(5) DEFAULT NULL, denyonbeforesave varchar(5) DEFAULT NULL, denyonaftersave varchar(5) DEFAULT NULL, denyonbeforeopen varchar(5) DEFAULT NULL, denyonbeforedelete varchar(5) DEFAULT NULL, denyonafterdelete varchar(5) DEFAULT NULL, disablejavascript varchar(5) DEFAULT NULL, javascript_delete varchar(250) DEFAULT NULL);
+
+CREATE GENERATOR stables_lock_GEN;
+CREATE TABLE stables_lock (id int NOT NULL PRIMARY KEY, form int DEFAULT NULL, lock varchar(5) DEFAULT NULL, date__ timestamp DEFAULT NULL, loginname varchar(250) DEFAULT NULL);
+
+CREATE GENERATOR stables_rights_modify_GEN;
+CREATE TABLE stables_rights_modify (id int NOT NULL PRIMARY KEY, form int DEFAULT NULL, groupid int DEFAULT NULL, userid int DEFAULT NULL);
+
+CREATE GENERATOR slinkedservers_GEN;
+CREATE TABLE slinkedservers (id int NOT NULL PRIMARY KEY, name varchar(250) DEFAULT NULL, url varchar(250) DEFAULT NULL, intraneturl varchar(250) DEFAULT NULL, password__ varchar(250) DEFAULT NULL, language varchar(10) DEFAULT NULL);
+
+CREATE GENERATOR slinks_GEN;
+CREATE TABLE slinks (id int NOT NULL PRIMARY KEY, lserver int DEFAULT NULL, sortid int DEFAULT NULL, form int DEFAULT NULL, lform int DEFAULT NULL, lformdbname varchar(250) DEFAULT NULL);
+
+CREATE GENERATOR scolumns_GEN;
+CREATE TABLE scolumns (id int NOT NULL PRIMARY KEY, system varchar(5) DEFAULT NULL, sortid int DEFAULT NULL, form int DEFAULT NULL, name varchar(250) DEFAULT NULL, name2 varchar(250) DEFAULT NULL, dbname varchar(50) DEFAULT NULL, type__ varchar(50) DEFAULT NULL, validation varchar(50) DEFAULT NULL, symbol varchar(50) DEFAULT NULL, alignment int DEFAULT NULL, indexcolumn varchar(5) DEFAULT NULL, indexcolumns varchar(250) DEFAULT NULL, values_type varchar(50) DEFAULT NULL, val blob sub_type 1 DEFAULT NULL, valuesquery int DEFAULT NULL, default_type varchar(50) DEFAULT NULL, def varchar(250) DEFAULT NULL, default_useever varchar(5) DEFAULT NULL, query int DEFAULT NULL, extendedmax1 int DEFAULT NULL, minindex varchar(250) DEFAULT NULL, checked varchar(5) DEFAULT NULL, snaptoprevious varchar(5) DEFAULT NULL, width int DEFAULT NULL, width2 int DEFAULT NULL, width3 int DEFAULT NULL, height int DEFAULT NULL, maxlength int DEFAULT NULL, rows__ int DEFAULT NULL, rnd int DEFAULT NULL, visible varchar(5) DEFAULT NULL, hidden varchar(5) DEFAULT NULL, requiredfield varchar(5) DEFAULT NULL, readonly varchar(5) DEFAULT NULL, comment varchar(5) DEFAULT NULL, hidefooter varchar(5) DEFAULT NULL, colorpicker varchar(5) DEFAULT NULL, time__ varchar(5) DEFAULT NULL, buttonnow varchar(5) DEFAULT NULL, dayprefix varchar(5) DEFAULT NULL, onblur varchar(250) DEFAULT NULL, onchange varchar(250) DEFAULT NULL, onclick varchar(250) DEFAULT NULL, onfocus varchar(250) DEFAULT NULL, help_type varchar(10) DEFAULT NULL, help_text blob sub_type 1 DEFAULT NULL, helpquery int DEFAULT NULL, button_title varchar(50) DEFAULT NULL, button_onclick varchar(250) DEFAULT NULL, button_width int DEFAULT NULL, showfilter varchar(5) DEFAULT NULL, filterquery int DEFAULT NULL, multipleassignment varchar(5) DEFAULT NULL, allowchanges varchar(5) DEFAULT NULL, filterrpp int DEFAULT NULL, filtergroup int DEFAULT NULL, printtemplate varchar(250) DEFAULT NULL, editmode varchar(5) DEFAULT NULL, pickertooltip varchar(250) DEFAULT NULL, pickerrpp int DEFAULT NULL, pickernr varchar(5) DEFAULT NULL, pickerer varchar(5) DEFAULT NULL, pickeraddvalue varchar(5) DEFAULT NULL, texttype int DEFAULT NULL, deactivatesearch varchar(5) DEFAULT NULL, gotoviewpage int DEFAULT NULL, alternatecolor varchar(5) DEFAULT NULL, byvalues varchar(5) DEFAULT NULL, copyrows varchar(5) DEFAULT NULL, sheet int DEFAULT NULL, sheets varchar(5) DEFAULT NULL, excelimport varchar(5) DEFAULT NULL, runscript varchar(5) DEFAULT NULL, pdf varchar(5) DEFAULT NULL, showfilters varchar(5) DEFAULT NULL, usefilteratonce varchar(5) DEFAULT NULL, showgrid varchar(5) DEFAULT NULL, showdetails varchar(5) DEFAULT NULL, showtooltip varchar(5) DEFAULT NULL, showuppertoolbar varchar(5) DEFAULT NULL, showfooter varchar(5) DEFAULT NULL);
+
+CREATE GENERATOR slinkedcolumns_GEN;
+CREATE TABLE slinkedcolumns (id int NOT NULL PRIMARY KEY, link int DEFAULT NULL, columnid int DEFAULT NULL, linkedcolumn int DEFAULT NULL, linkedcolumn_dbname varchar(250) DEFAULT NULL);
+
+CREATE GENERATOR sfiles_GEN;
+CREATE TABLE sfiles (id int NOT NULL PRIMARY KEY, filename varchar(250) DEFAULT NULL, type__ varchar(100) DEFAULT NULL);
+
+CREATE GENERATOR ssynchronization_GEN;
+CREATE TABLE ssynchronization (id int NOT NULL PRIMARY KEY, groupid int DEFAULT NULL, link int DEFAULT NULL, form int DEFAULT NULL, beforeid int DEFAULT NULL, currentid int DEFAULT NULL, finalid int DEFAULT NULL, currentpform int DEFAULT NULL, currentpid int DEFAULT NULL, owner int DEFAULT NULL, userid int DEFAULT NULL, loginname varchar(250) DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, saved varchar(5) DEFAULT NULL, size__ double precision DEFAULT NULL, emails blob sub_type 1 DEFAULT NULL, comment varchar(250) DEFAULT NULL, temp int DEFAULT NULL);
+
+CREATE GENERATOR sngscript_processing_GEN;
+CREATE TABLE sngscript_processing (id int NOT NULL PRIMARY KEY, form int DEFAULT NULL, action__ int DEFAULT NULL, processing varchar(5) DEFAULT NULL);
+
+CREATE GENERATOR scolumns_conditions_GEN;
+CREATE TABLE scolumns_conditions (id int NOT NULL PRIMARY KEY, conditioncolumn int DEFAULT NULL, brackets_a int DEFAULT NULL, columnid int DEFAULT NULL, operator int DEFAULT NULL, comparecolumn int DEFAULT NULL, value__ varchar(250) DEFAULT NULL, inquery int DEFAULT NULL, brackets_b int DEFAULT NULL, andor int DEFAULT NULL);
+
+CREATE GENERATOR ssynchronization_ids_GEN;
+CREATE TABLE ssynchronization_ids (id int NOT NULL PRIMARY KEY, form int DEFAULT NULL, fromid int DEFAULT NULL, toid int DEFAULT NULL);
+
+CREATE GENERATOR ssynchronization_ids2_GEN;
+CREATE TABLE ssynchronization_ids2 (id int NOT NULL PRIMARY KEY, form int DEFAULT NULL, finalid int DEFAULT NULL, id2 int DEFAULT NULL);
+
+/* Form ng_todo (form 1), with the two records that DravaTorWrapper may change. */
+CREATE GENERATOR ng_todo_GEN;
+SET GENERATOR ng_todo_GEN TO 16000;
+CREATE TABLE ng_todo (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_title varchar(250) DEFAULT NULL, ng_state varchar(250) DEFAULT NULL, ng_modifiedby varchar(250) DEFAULT NULL, ng_description blob sub_type 1 DEFAULT NULL);
+CREATE GENERATOR ng_todo_history_GEN;
+CREATE TABLE ng_todo_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_title varchar(250) DEFAULT NULL, ng_state varchar(250) DEFAULT NULL, ng_modifiedby varchar(250) DEFAULT NULL, ng_description blob sub_type 1 DEFAULT NULL);
+CREATE INDEX H1_chid ON ng_todo_history (changedid);
+
+INSERT INTO scompanies (id, name, synchro) VALUES (1, 'DravaTor', 'False');
+SET GENERATOR scompanies_GEN TO 1;
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (1, 'False', 'Todo', 'ng_todo', 'False');
+SET GENERATOR stables_GEN TO 1;
+INSERT INTO scolumns (id, form, name, dbname, type__, validation) VALUES (1, 1, 'Title', 'ng_title', 'TextBox', 'String');
+INSERT INTO scolumns (id, form, name, dbname, type__, validation) VALUES (2, 1, 'State', 'ng_state', 'TextBox', 'String');
+INSERT INTO scolumns (id, form, name, dbname, type__, validation) VALUES (3, 1, 'Modified by', 'ng_modifiedby', 'TextBox', 'String');
+INSERT INTO scolumns (id, form, name, dbname, type__, validation) VALUES (4, 1, 'Description', 'ng_description', 'TextArea', 'String');
+SET GENERATOR scolumns_GEN TO 4;
+INSERT INTO ng_todo (id, pform, pid, userid, id2, pid2, ng_title, ng_state) VALUES (15959, 0, 0, 2, 0, 0, 'Testing Todo', 'open');
+INSERT INTO ng_todo (id, pform, pid, userid, id2, pid2, ng_title, ng_state) VALUES (6991, 0, 0, 2, 0, 0, 'Testing Bug', 'open');
+COMMIT;
