@@ -21,6 +21,6 @@ if [ -f "$db" ]; then
 	echo "DROP DATABASE;" | isql-fb -q -user dravator -password dravator "localhost:$db"
 fi
 isql-fb -q <<SQL
-CREATE DATABASE 'localhost:$db' USER 'dravator' PASSWORD 'dravator' ROLE 'RDB\$ADMIN' DEFAULT CHARACTER SET UTF8;
+CREATE DATABASE 'localhost:$db' USER 'dravator' PASSWORD 'dravator' ROLE 'RDB\$ADMIN' DEFAULT CHARACTER SET WIN1250;
 INPUT '$here/dravator.sql';
 SQL

@@ -48,6 +48,55 @@ CREATE TABLE ssynchronization_ids (id int NOT NULL PRIMARY KEY, form int DEFAULT
 CREATE GENERATOR ssynchronization_ids2_GEN;
 CREATE TABLE ssynchronization_ids2 (id int NOT NULL PRIMARY KEY, form int DEFAULT NULL, finalid int DEFAULT NULL, id2 int DEFAULT NULL);
 
+/* The forms of users, user groups and holidays. */
+CREATE GENERATOR susers_GEN;
+CREATE TABLE susers (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, account varchar(250) DEFAULT NULL, loginname varchar(250) DEFAULT NULL, password__ varchar(250) DEFAULT NULL, fullname varchar(250) DEFAULT NULL, lng varchar(10) DEFAULT NULL, email varchar(250) DEFAULT NULL, synchro varchar(5) DEFAULT NULL);
+CREATE GENERATOR susers_history_GEN;
+CREATE TABLE susers_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, account varchar(250) DEFAULT NULL, loginname varchar(250) DEFAULT NULL, password__ varchar(250) DEFAULT NULL, fullname varchar(250) DEFAULT NULL, lng varchar(10) DEFAULT NULL, email varchar(250) DEFAULT NULL, synchro varchar(5) DEFAULT NULL);
+CREATE INDEX H2_chid ON susers_history (changedid);
+CREATE GENERATOR susergroups_GEN;
+CREATE TABLE susergroups (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, name varchar(250) DEFAULT NULL);
+CREATE GENERATOR susergroups_history_GEN;
+CREATE TABLE susergroups_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, name varchar(250) DEFAULT NULL);
+CREATE INDEX H3_chid ON susergroups_history (changedid);
+CREATE GENERATOR sholiday_GEN;
+CREATE TABLE sholiday (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, name varchar(250) DEFAULT NULL, date_ timestamp DEFAULT NULL, partday varchar(5) DEFAULT NULL);
+CREATE GENERATOR sholiday_history_GEN;
+CREATE TABLE sholiday_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, name varchar(250) DEFAULT NULL, date_ timestamp DEFAULT NULL, partday varchar(5) DEFAULT NULL);
+CREATE INDEX H4_chid ON sholiday_history (changedid);
+
+/* Database functions that the AutoSum conditions call (Data.cs): Varchar2Int turns time text
+   "h:mm" into minutes, JoinText counts the tab-separated items found in a ';'-separated list. */
+SET TERM ^ ;
+CREATE FUNCTION Varchar2Int (val varchar(50)) RETURNS int AS
+DECLARE p int;
+DECLARE sgn int = 1;
+BEGIN
+  val = TRIM(val);
+  IF (val IS NULL OR val = '') THEN RETURN NULL;
+  IF (val STARTING WITH '-') THEN BEGIN sgn = -1; val = SUBSTRING(val FROM 2); END
+  p = POSITION(':' IN val);
+  IF (p = 0) THEN RETURN sgn * CAST(val AS int) * 60;
+  RETURN sgn * (CAST(SUBSTRING(val FROM 1 FOR p - 1) AS int) * 60 + CAST(SUBSTRING(val FROM p + 1) AS int));
+END^
+CREATE FUNCTION JoinText (list blob sub_type 1, items varchar(8000)) RETURNS int AS
+DECLARE n int = 0;
+DECLARE p int;
+DECLARE item varchar(8000);
+BEGIN
+  list = ';' || REPLACE(list, '; ', ';') || ';';
+  items = items || ASCII_CHAR(9);
+  WHILE (CHAR_LENGTH(items) > 0) DO
+  BEGIN
+    p = POSITION(ASCII_CHAR(9) IN items);
+    item = TRIM(SUBSTRING(items FROM 1 FOR p - 1));
+    items = SUBSTRING(items FROM p + 1);
+    IF (item <> '' AND POSITION(';' || item || ';' IN list) > 0) THEN n = n + 1;
+  END
+  RETURN n;
+END^
+SET TERM ; ^
+
 /* Form ng_todo (form 1), with the two records that DravaTorWrapper may change. */
 CREATE GENERATOR ng_todo_GEN;
 SET GENERATOR ng_todo_GEN TO 16000;
@@ -59,12 +108,23 @@ CREATE INDEX H1_chid ON ng_todo_history (changedid);
 INSERT INTO scompanies (id, name, synchro) VALUES (1, 'DravaTor', 'False');
 SET GENERATOR scompanies_GEN TO 1;
 INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (1, 'False', 'Todo', 'ng_todo', 'False');
-SET GENERATOR stables_GEN TO 1;
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (2, 'True', 'Users', 'susers', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (3, 'True', 'User groups', 'susergroups', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (4, 'True', 'Holidays', 'sholiday', 'False');
+SET GENERATOR stables_GEN TO 100;
+INSERT INTO susers (id, system, loginname, password__, fullname, lng) VALUES (1, 'True', 'Administrator', '', 'Administrator', 'en');
+INSERT INTO susers (id, system, loginname, password__, fullname, lng) VALUES (2, 'True', 'Anonymous', '', 'Anonymous', 'en');
+SET GENERATOR susers_GEN TO 100;
+INSERT INTO susergroups (id, system, name) VALUES (1, 'True', 'Administrators');
+INSERT INTO susergroups (id, system, name) VALUES (2, 'True', 'External Users');
+SET GENERATOR susergroups_GEN TO 100;
+INSERT INTO susers_rights (id, userid, groupid) VALUES (1, 1, 1);
+SET GENERATOR susers_rights_GEN TO 1;
 INSERT INTO scolumns (id, form, name, dbname, type__, validation) VALUES (1, 1, 'Title', 'ng_title', 'TextBox', 'String');
 INSERT INTO scolumns (id, form, name, dbname, type__, validation) VALUES (2, 1, 'State', 'ng_state', 'TextBox', 'String');
 INSERT INTO scolumns (id, form, name, dbname, type__, validation) VALUES (3, 1, 'Modified by', 'ng_modifiedby', 'TextBox', 'String');
 INSERT INTO scolumns (id, form, name, dbname, type__, validation) VALUES (4, 1, 'Description', 'ng_description', 'TextArea', 'String');
-SET GENERATOR scolumns_GEN TO 4;
+SET GENERATOR scolumns_GEN TO 100;
 INSERT INTO ng_todo (id, pform, pid, userid, id2, pid2, ng_title, ng_state) VALUES (15959, 0, 0, 2, 0, 0, 'Testing Todo', 'open');
 INSERT INTO ng_todo (id, pform, pid, userid, id2, pid2, ng_title, ng_state) VALUES (6991, 0, 0, 2, 0, 0, 'Testing Bug', 'open');
 COMMIT;

@@ -377,7 +377,8 @@ namespace DravaTor
                     cmd.ExecuteNonQuery();
                     MultipleDataSaver ds = new MultipleDataSaver();
                     Rename(formId, ref dbname, dbname2, indexpid, conn, ds);
-                    ds.Execute(cmd);
+                    // The queued DbCommit needs the transaction that Execute(conn) opens.
+                    ds.Execute(conn);
                 }
             }
             cmd.Dispose();

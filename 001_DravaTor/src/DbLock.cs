@@ -94,6 +94,7 @@ namespace DravaTor
                 // with no limit.
                 if (num == num2)
                 {
+                    this.user.InitDictionary();
                     throw new Exception(string.Format(this.user.dictionary["DbLock"], this.user.FormatDateTime(this.Date, this.Date.Date != DateTime.Today, true, true, true), "<b>" + this.LoginName + "</b>"));
                 }
                 Thread.Sleep(100);

@@ -30,8 +30,7 @@ namespace DravaTor.Tests
 		public void SavesFieldsAndWritesOneHistoryRow()
 		{
 			string state = "state " + Guid.NewGuid().ToString("N").Substring(0, 8);
-			DbConnection conn = new DbConnection();
-			conn.Open();
+			DbConnection conn = Db.Open();
 			int before = Data.ExecuteScalar2("SELECT COUNT(*) FROM ng_todo_history WHERE changedid = 15959", conn);
 
 			string output;
