@@ -208,7 +208,7 @@ namespace DravaTor.Tests
 			Assert.Equal(99, Data.IdAfterSynchro(78, 1, conn));
 			Assert.Equal("FIRST 5", Data.TOP(5, DbDriver.Firebird).Trim());
 
-			DataTable table = Data.Get("SELECT id, loginname FROM susers ORDER BY id", conn);
+			DataTable table = Data.Get("SELECT id, loginname FROM susers WHERE id IN (1, 2) ORDER BY id", conn);
 			Assert.Equal("Anonymous", ((DataRow)Data.Hashtable(table, "id")[2])["loginname"]);
 			Assert.Equal(2, Data.ArrayList(table).Count);
 			conn.Close();

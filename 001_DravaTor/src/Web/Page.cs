@@ -296,6 +296,11 @@ namespace DravaTor.Web
 			return pages.Path(Name, PID, separator, true);
 		}
 
+		public static string MetaTags(string title, string language)
+		{
+			return MetaTags(title, language, null, null);
+		}
+
 		public static string MetaTags(string title, string language, string description, string keywords)
 		{
 			StringBuilder sb = new StringBuilder();
