@@ -97,6 +97,74 @@ BEGIN
 END^
 SET TERM ; ^
 
+/* The web site's forms (Web/: pages, settings, visit log, searches, attachments, maps, customers,
+   basket, activities), with Config.Web_DatabaseTableIndex empty. */
+CREATE GENERATOR ng_webovastranka_GEN;
+CREATE TABLE ng_webovastranka (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_systemova varchar(5) DEFAULT NULL, ng_aktivni varchar(5) DEFAULT NULL, ng_jazyk varchar(10) DEFAULT NULL, ng_webovastranka varchar(250) DEFAULT NULL, ng_titulek varchar(250) DEFAULT NULL, ng_identifikator varchar(250) DEFAULT NULL, ng_typ varchar(250) DEFAULT NULL, ng_formatovanytext blob sub_type 1 DEFAULT NULL, ng_prostytext blob sub_type 1 DEFAULT NULL, ng_popis varchar(250) DEFAULT NULL, ng_klicovaslova varchar(250) DEFAULT NULL, ng_poradi int DEFAULT NULL);
+CREATE GENERATOR ng_webovastranka_history_GEN;
+CREATE TABLE ng_webovastranka_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_systemova varchar(5) DEFAULT NULL, ng_aktivni varchar(5) DEFAULT NULL, ng_jazyk varchar(10) DEFAULT NULL, ng_webovastranka varchar(250) DEFAULT NULL, ng_titulek varchar(250) DEFAULT NULL, ng_identifikator varchar(250) DEFAULT NULL, ng_typ varchar(250) DEFAULT NULL, ng_formatovanytext blob sub_type 1 DEFAULT NULL, ng_prostytext blob sub_type 1 DEFAULT NULL, ng_popis varchar(250) DEFAULT NULL, ng_klicovaslova varchar(250) DEFAULT NULL, ng_poradi int DEFAULT NULL);
+CREATE INDEX H10_chid ON ng_webovastranka_history (changedid);
+CREATE GENERATOR ng_nastaveniwebu_GEN;
+CREATE TABLE ng_nastaveniwebu (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_nazev varchar(250) DEFAULT NULL);
+CREATE GENERATOR ng_nastaveniwebu_history_GEN;
+CREATE TABLE ng_nastaveniwebu_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_nazev varchar(250) DEFAULT NULL);
+CREATE INDEX H11_chid ON ng_nastaveniwebu_history (changedid);
+CREATE GENERATOR ng_navsteva_GEN;
+CREATE TABLE ng_navsteva (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_jazyk varchar(10) DEFAULT NULL, ng_datum timestamp DEFAULT NULL, ng_ip varchar(50) DEFAULT NULL, ng_navstiveno int DEFAULT NULL, ng_email varchar(250) DEFAULT NULL, ng_referer varchar(250) DEFAULT NULL);
+CREATE GENERATOR ng_navsteva_history_GEN;
+CREATE TABLE ng_navsteva_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_jazyk varchar(10) DEFAULT NULL, ng_datum timestamp DEFAULT NULL, ng_ip varchar(50) DEFAULT NULL, ng_navstiveno int DEFAULT NULL, ng_email varchar(250) DEFAULT NULL, ng_referer varchar(250) DEFAULT NULL);
+CREATE INDEX H12_chid ON ng_navsteva_history (changedid);
+CREATE GENERATOR ng_navststranka_GEN;
+CREATE TABLE ng_navststranka (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_jazyk varchar(10) DEFAULT NULL, ng_datum timestamp DEFAULT NULL, ng_ip varchar(50) DEFAULT NULL, ng_webovastranka varchar(250) DEFAULT NULL, ng_email varchar(250) DEFAULT NULL);
+CREATE GENERATOR ng_navststranka_history_GEN;
+CREATE TABLE ng_navststranka_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_jazyk varchar(10) DEFAULT NULL, ng_datum timestamp DEFAULT NULL, ng_ip varchar(50) DEFAULT NULL, ng_webovastranka varchar(250) DEFAULT NULL, ng_email varchar(250) DEFAULT NULL);
+CREATE INDEX H13_chid ON ng_navststranka_history (changedid);
+CREATE GENERATOR ng_hledanyvyraz_GEN;
+CREATE TABLE ng_hledanyvyraz (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_jazyk varchar(10) DEFAULT NULL, ng_datum timestamp DEFAULT NULL, ng_ip varchar(50) DEFAULT NULL, ng_hledanyvyraz varchar(100) DEFAULT NULL, ng_nalezeno int DEFAULT NULL, ng_email varchar(250) DEFAULT NULL);
+CREATE GENERATOR ng_hledanyvyraz_history_GEN;
+CREATE TABLE ng_hledanyvyraz_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_jazyk varchar(10) DEFAULT NULL, ng_datum timestamp DEFAULT NULL, ng_ip varchar(50) DEFAULT NULL, ng_hledanyvyraz varchar(100) DEFAULT NULL, ng_nalezeno int DEFAULT NULL, ng_email varchar(250) DEFAULT NULL);
+CREATE INDEX H14_chid ON ng_hledanyvyraz_history (changedid);
+CREATE GENERATOR ng_prilohawebu_GEN;
+CREATE TABLE ng_prilohawebu (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_titulek varchar(250) DEFAULT NULL, ng_priloha int DEFAULT NULL, ng_detail int DEFAULT NULL, ng_zarovnani varchar(250) DEFAULT NULL, ng_sirka int DEFAULT NULL, ng_vyska int DEFAULT NULL, ng_nahore int DEFAULT NULL, ng_dole int DEFAULT NULL, ng_vlevo int DEFAULT NULL, ng_vpravo int DEFAULT NULL);
+CREATE GENERATOR ng_prilohawebu_history_GEN;
+CREATE TABLE ng_prilohawebu_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_titulek varchar(250) DEFAULT NULL, ng_priloha int DEFAULT NULL, ng_detail int DEFAULT NULL, ng_zarovnani varchar(250) DEFAULT NULL, ng_sirka int DEFAULT NULL, ng_vyska int DEFAULT NULL, ng_nahore int DEFAULT NULL, ng_dole int DEFAULT NULL, ng_vlevo int DEFAULT NULL, ng_vpravo int DEFAULT NULL);
+CREATE INDEX H15_chid ON ng_prilohawebu_history (changedid);
+CREATE GENERATOR ng_mapa_GEN;
+CREATE TABLE ng_mapa (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_mapovypodklad int DEFAULT NULL);
+CREATE GENERATOR ng_mapa_history_GEN;
+CREATE TABLE ng_mapa_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_mapovypodklad int DEFAULT NULL);
+CREATE INDEX H16_chid ON ng_mapa_history (changedid);
+CREATE GENERATOR ng_mapovypodklad_GEN;
+CREATE TABLE ng_mapovypodklad (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_mapa int DEFAULT NULL, ng_nejsevernejsibod0 double precision DEFAULT NULL, ng_nejjiznejsibod0 double precision DEFAULT NULL, ng_nejzapadnejsibod0 double precision DEFAULT NULL, ng_nejvychodnejsibod0 double precision DEFAULT NULL);
+CREATE GENERATOR ng_mapovypodklad_history_GEN;
+CREATE TABLE ng_mapovypodklad_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_mapa int DEFAULT NULL, ng_nejsevernejsibod0 double precision DEFAULT NULL, ng_nejjiznejsibod0 double precision DEFAULT NULL, ng_nejzapadnejsibod0 double precision DEFAULT NULL, ng_nejvychodnejsibod0 double precision DEFAULT NULL);
+CREATE INDEX H17_chid ON ng_mapovypodklad_history (changedid);
+CREATE GENERATOR ng_mistonamape_GEN;
+CREATE TABLE ng_mistonamape (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_mapa int DEFAULT NULL, ng_mistonamape varchar(250) DEFAULT NULL, ng_url varchar(250) DEFAULT NULL, ng_obrazek int DEFAULT NULL, ng_zemepisnasirka0 double precision DEFAULT NULL, ng_zemepisnadelka0 double precision DEFAULT NULL);
+CREATE GENERATOR ng_mistonamape_history_GEN;
+CREATE TABLE ng_mistonamape_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_mapa int DEFAULT NULL, ng_mistonamape varchar(250) DEFAULT NULL, ng_url varchar(250) DEFAULT NULL, ng_obrazek int DEFAULT NULL, ng_zemepisnasirka0 double precision DEFAULT NULL, ng_zemepisnadelka0 double precision DEFAULT NULL);
+CREATE INDEX H18_chid ON ng_mistonamape_history (changedid);
+CREATE GENERATOR ng_obmistanamape_GEN;
+CREATE TABLE ng_obmistanamape (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_obrazek int DEFAULT NULL, ng_stred varchar(250) DEFAULT NULL, ng_posunstredunaosex int DEFAULT NULL, ng_posunstredunaosey int DEFAULT NULL);
+CREATE GENERATOR ng_obmistanamape_history_GEN;
+CREATE TABLE ng_obmistanamape_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_obrazek int DEFAULT NULL, ng_stred varchar(250) DEFAULT NULL, ng_posunstredunaosex int DEFAULT NULL, ng_posunstredunaosey int DEFAULT NULL);
+CREATE INDEX H19_chid ON ng_obmistanamape_history (changedid);
+CREATE GENERATOR ng_regnavstevnik_GEN;
+CREATE TABLE ng_regnavstevnik (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_uzivatelskejmeno varchar(250) DEFAULT NULL, ng_heslo varchar(250) DEFAULT NULL, ng_email varchar(250) DEFAULT NULL, ng_jazyk varchar(10) DEFAULT NULL, ng_datum timestamp DEFAULT NULL, ng_ip varchar(50) DEFAULT NULL, ng_titul varchar(250) DEFAULT NULL, ng_jmeno varchar(250) DEFAULT NULL, ng_prijmeni varchar(250) DEFAULT NULL, ng_firma varchar(250) DEFAULT NULL, ng_ic varchar(250) DEFAULT NULL, ng_dic varchar(250) DEFAULT NULL, ng_ulice varchar(250) DEFAULT NULL, ng_mesto varchar(250) DEFAULT NULL, ng_psc varchar(250) DEFAULT NULL, ng_zeme varchar(250) DEFAULT NULL, ng_ulice0 varchar(250) DEFAULT NULL, ng_mesto0 varchar(250) DEFAULT NULL, ng_psc0 varchar(250) DEFAULT NULL, ng_zeme0 varchar(250) DEFAULT NULL, ng_telefon varchar(250) DEFAULT NULL, ng_fax varchar(250) DEFAULT NULL);
+CREATE GENERATOR ng_regnavstevnik_history_GEN;
+CREATE TABLE ng_regnavstevnik_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_uzivatelskejmeno varchar(250) DEFAULT NULL, ng_heslo varchar(250) DEFAULT NULL, ng_email varchar(250) DEFAULT NULL, ng_jazyk varchar(10) DEFAULT NULL, ng_datum timestamp DEFAULT NULL, ng_ip varchar(50) DEFAULT NULL, ng_titul varchar(250) DEFAULT NULL, ng_jmeno varchar(250) DEFAULT NULL, ng_prijmeni varchar(250) DEFAULT NULL, ng_firma varchar(250) DEFAULT NULL, ng_ic varchar(250) DEFAULT NULL, ng_dic varchar(250) DEFAULT NULL, ng_ulice varchar(250) DEFAULT NULL, ng_mesto varchar(250) DEFAULT NULL, ng_psc varchar(250) DEFAULT NULL, ng_zeme varchar(250) DEFAULT NULL, ng_ulice0 varchar(250) DEFAULT NULL, ng_mesto0 varchar(250) DEFAULT NULL, ng_psc0 varchar(250) DEFAULT NULL, ng_zeme0 varchar(250) DEFAULT NULL, ng_telefon varchar(250) DEFAULT NULL, ng_fax varchar(250) DEFAULT NULL);
+CREATE INDEX H20_chid ON ng_regnavstevnik_history (changedid);
+CREATE GENERATOR ng_nakupnikosik_GEN;
+CREATE TABLE ng_nakupnikosik (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_produkt int DEFAULT NULL, ng_mnozstvi double precision DEFAULT NULL);
+CREATE GENERATOR ng_nakupnikosik_history_GEN;
+CREATE TABLE ng_nakupnikosik_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_produkt int DEFAULT NULL, ng_mnozstvi double precision DEFAULT NULL);
+CREATE INDEX H21_chid ON ng_nakupnikosik_history (changedid);
+CREATE GENERATOR ng_aktivitawebu_GEN;
+CREATE TABLE ng_aktivitawebu (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, ng_datum timestamp DEFAULT NULL, ng_typaktivity varchar(250) DEFAULT NULL, ng_popis blob sub_type 1 DEFAULT NULL);
+CREATE GENERATOR ng_aktivitawebu_history_GEN;
+CREATE TABLE ng_aktivitawebu_history (id int NOT NULL PRIMARY KEY, date__ timestamp, userid varchar(50) DEFAULT NULL, changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL, ng_datum timestamp DEFAULT NULL, ng_typaktivity varchar(250) DEFAULT NULL, ng_popis blob sub_type 1 DEFAULT NULL);
+CREATE INDEX H22_chid ON ng_aktivitawebu_history (changedid);
+
 /* Form ng_todo (form 1), with the two records that DravaTorWrapper may change. */
 CREATE GENERATOR ng_todo_GEN;
 SET GENERATOR ng_todo_GEN TO 16000;
@@ -111,6 +179,19 @@ INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (1, 'False', 
 INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (2, 'True', 'Users', 'susers', 'False');
 INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (3, 'True', 'User groups', 'susergroups', 'False');
 INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (4, 'True', 'Holidays', 'sholiday', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (10, 'False', 'ng_webovastranka', 'ng_webovastranka', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (11, 'False', 'ng_nastaveniwebu', 'ng_nastaveniwebu', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (12, 'False', 'ng_navsteva', 'ng_navsteva', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (13, 'False', 'ng_navststranka', 'ng_navststranka', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (14, 'False', 'ng_hledanyvyraz', 'ng_hledanyvyraz', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (15, 'False', 'ng_prilohawebu', 'ng_prilohawebu', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (16, 'False', 'ng_mapa', 'ng_mapa', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (17, 'False', 'ng_mapovypodklad', 'ng_mapovypodklad', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (18, 'False', 'ng_mistonamape', 'ng_mistonamape', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (19, 'False', 'ng_obmistanamape', 'ng_obmistanamape', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (20, 'False', 'ng_regnavstevnik', 'ng_regnavstevnik', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (21, 'False', 'ng_nakupnikosik', 'ng_nakupnikosik', 'False');
+INSERT INTO stables (id, system, name, dbname, denyhistory) VALUES (22, 'False', 'ng_aktivitawebu', 'ng_aktivitawebu', 'False');
 SET GENERATOR stables_GEN TO 100;
 INSERT INTO susers (id, system, loginname, password__, fullname, lng) VALUES (1, 'True', 'Administrator', '', 'Administrator', 'en');
 INSERT INTO susers (id, system, loginname, password__, fullname, lng) VALUES (2, 'True', 'Anonymous', '', 'Anonymous', 'en');

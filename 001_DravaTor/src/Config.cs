@@ -48,6 +48,13 @@ namespace System
 		}
 
 		/// <summary>
+		/// The page's path under the application's folder, as "en/Default.aspx".
+		/// </summary>
+		static string AppRelativePath {
+			get { return Request.FilePath.Substring(Request.ApplicationPath.TrimEnd('/').Length).TrimStart('/'); }
+		}
+
+		/// <summary>
 		/// The page's file name with its query string, as "Default.aspx?Contact".
 		/// </summary>
 		public static string Page_FullQueryString {
@@ -109,7 +116,7 @@ namespace System
 		public static string Dots2Root {
 			get {
 				if (Request == null) return "";
-				string path = Request.AppRelativeCurrentExecutionFilePath.TrimStart('~', '/');
+				string path = AppRelativePath;
 				string dots = "";
 				for (int i = path.IndexOf('/'); i != -1; i = path.IndexOf('/', i + 1)) dots += "../";
 				return dots;
@@ -133,7 +140,7 @@ namespace System
 		public static string Web_Language {
 			get {
 				if (Request != null) {
-					string[] parts = Request.AppRelativeCurrentExecutionFilePath.TrimStart('~', '/').Split('/');
+					string[] parts = AppRelativePath.Split('/');
 					if (parts.Length > 1 && Array.IndexOf(Web_SupportedLanguages, parts[parts.Length - 2]) != -1)
 						return parts[parts.Length - 2];
 				}

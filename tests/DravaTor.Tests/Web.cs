@@ -1,18 +1,21 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Web;
 using System.Web.Hosting;
+using System.Web.SessionState;
 
 namespace DravaTor.Tests
 {
 	/// <summary>
 	/// An HttpContext for a test: a GET of the given page with a user agent, writing to a StringWriter.
+	/// In the ASP.NET application domain of WebHost it has a session and the site's Web.config.
 	/// </summary>
 	class TestRequest : SimpleWorkerRequest
 	{
 		readonly string userAgent;
 
-		public TestRequest(string page, string query, string userAgent, TextWriter output) : base("/", Path.GetTempPath(), page, query, output)
+		public TestRequest(string page, string query, string userAgent, TextWriter output) : base(page, query, output)
 		{
 			this.userAgent = userAgent;
 		}
@@ -22,11 +25,61 @@ namespace DravaTor.Tests
 			return index == HeaderUserAgent ? userAgent : base.GetKnownRequestHeader(index);
 		}
 
+		public override string GetRemoteAddress()
+		{
+			return "10.0.0.9";
+		}
+
 		public static StringWriter Start(string page, string query, string userAgent)
 		{
 			StringWriter output = new StringWriter();
-			HttpContext.Current = new HttpContext(new TestRequest(page, query, userAgent, output));
+			HttpContext context = new HttpContext(new TestRequest(page, query, userAgent, output));
+			SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("test", new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+			HttpContext.Current = context;
 			return output;
+		}
+	}
+
+	/// <summary>
+	/// Runs a test's static method in an ASP.NET application domain whose site folder is the test's
+	/// output folder (its Web.config and, through the link bin, its assemblies), as a web site runs
+	/// the library.
+	/// </summary>
+	public class WebHost : MarshalByRefObject
+	{
+		static WebHost host;
+
+		public static void Run(Type type, string method)
+		{
+			if (host == null) {
+				string dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
+				if (!Directory.Exists(dir + "/bin")) Process("ln", "-s . " + dir + "/bin");
+				host = (WebHost)ApplicationHost.CreateApplicationHost(typeof(WebHost), "/", dir);
+			}
+			string error = host.Invoke(type.FullName, method);
+			if (error != null) throw new Exception(error);
+		}
+
+		static void Process(string file, string args)
+		{
+			System.Diagnostics.Process.Start(file, args).WaitForExit();
+		}
+
+		public string Invoke(string type, string method)
+		{
+			try {
+				Type.GetType(type).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, null);
+				return null;
+			} catch (TargetInvocationException e) {
+				return e.InnerException.ToString();
+			} finally {
+				HttpContext.Current = null;
+			}
+		}
+
+		public override object InitializeLifetimeService()
+		{
+			return null;
 		}
 	}
 }
