@@ -64,8 +64,11 @@ namespace DravaTor
 			StringBuilder sb = new StringBuilder();
 			foreach (string key in values.AllKeys) {
 				if (sb.Length != 0) sb.Append('&');
-				sb.Append(key);
-				sb.Append('=');
+				// A name without a value, as "List" in "Default.aspx?List&pageIndex=1", has no key.
+				if (key != null) {
+					sb.Append(key);
+					sb.Append('=');
+				}
 				sb.Append(values[key]);
 			}
 			return sb.ToString();

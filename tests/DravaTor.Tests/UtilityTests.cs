@@ -163,6 +163,22 @@ namespace DravaTor.Tests
 			Assert.Equal("0=2", new Search("or", "en", DbDriver.Firebird).Condition("t"));
 		}
 
+		/// <summary>
+		/// A folder with the certificates a and b made by openssl: name.pfx (password "secret") and name.cer.
+		/// </summary>
+		internal static string MakeCertificates()
+		{
+			string dir = Path.GetTempPath() + Guid.NewGuid().ToString("N");
+			Directory.CreateDirectory(dir);
+			foreach (string name in new[] { "a", "b" }) {
+				string path = dir + "/" + name;
+				OpenSsl("req -x509 -newkey rsa:1024 -nodes -subj /CN=" + name + " -days 2 -keyout " + path + ".key -out " + path + ".cer -outform DER");
+				OpenSsl("x509 -inform DER -in " + path + ".cer -out " + path + ".pem");
+				OpenSsl("pkcs12 -export -passout pass:secret -inkey " + path + ".key -in " + path + ".pem -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -out " + path + ".pfx");
+			}
+			return dir;
+		}
+
 		static void OpenSsl(string args)
 		{
 			Process process = Process.Start(new ProcessStartInfo("openssl", args) { UseShellExecute = false, RedirectStandardError = true });
@@ -185,13 +201,7 @@ namespace DravaTor.Tests
 			Assert.Equal("file content", File.ReadAllText(file));
 			Assert.NotEqual("", Security.GetTempPassword("x"));
 
-			string dir = Path.GetTempPath() + Guid.NewGuid().ToString("N");
-			Directory.CreateDirectory(dir);
-			foreach (string name in new[] { "a", "b" }) {
-				OpenSsl("req -x509 -newkey rsa:1024 -nodes -subj /CN=" + name + " -days 2 -keyout " + dir + "/" + name + ".key -out " + dir + "/" + name + ".cer -outform DER");
-				OpenSsl("x509 -inform DER -in " + dir + "/" + name + ".cer -out " + dir + "/" + name + ".pem");
-				OpenSsl("pkcs12 -export -passout pass:secret -inkey " + dir + "/" + name + ".key -in " + dir + "/" + name + ".pem -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -out " + dir + "/" + name + ".pfx");
-			}
+			string dir = MakeCertificates();
 			string signature = Security.CreateSignature("amount=100", dir + "/a.pfx", "secret");
 			Assert.Null(Security.VerifySignature(signature, "amount=100", dir + "/a.cer"));
 			Assert.Equal("Digest Not Verified", Security.VerifySignature(signature, "amount=999", dir + "/a.cer"));

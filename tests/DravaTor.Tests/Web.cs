@@ -13,27 +13,40 @@ namespace DravaTor.Tests
 	/// </summary>
 	class TestRequest : SimpleWorkerRequest
 	{
-		readonly string userAgent;
+		readonly string userAgent, cookie;
+		readonly byte[] body;
 
-		public TestRequest(string page, string query, string userAgent, TextWriter output) : base(page, query, output)
+		public TestRequest(string page, string query, string userAgent, string cookie, string body, TextWriter output) : base(page, query, output)
 		{
 			this.userAgent = userAgent;
+			this.cookie = cookie;
+			this.body = body == null ? null : System.Text.Encoding.ASCII.GetBytes(body);
 		}
 
 		public override string GetKnownRequestHeader(int index)
 		{
-			return index == HeaderUserAgent ? userAgent : base.GetKnownRequestHeader(index);
+			switch (index) {
+				case HeaderUserAgent: return userAgent;
+				case HeaderCookie: return cookie;
+				case HeaderContentType: return body == null ? null : "application/x-www-form-urlencoded";
+				case HeaderContentLength: return body == null ? null : body.Length.ToString();
+				default: return base.GetKnownRequestHeader(index);
+			}
 		}
+
+		public override string GetHttpVerbName() { return body == null ? "GET" : "POST"; }
+		public override byte[] GetPreloadedEntityBody() { return body; }
+		public override bool IsEntireEntityBodyIsPreloaded() { return body != null; }
 
 		public override string GetRemoteAddress()
 		{
 			return "10.0.0.9";
 		}
 
-		public static StringWriter Start(string page, string query, string userAgent)
+		public static StringWriter Start(string page, string query, string userAgent, string cookie = null, string body = null)
 		{
 			StringWriter output = new StringWriter();
-			HttpContext context = new HttpContext(new TestRequest(page, query, userAgent, output));
+			HttpContext context = new HttpContext(new TestRequest(page, query, userAgent, cookie, body, output));
 			SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("test", new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
 			HttpContext.Current = context;
 			return output;

@@ -186,7 +186,7 @@ namespace DravaTor.Tests
 			Assert.Equal("http://www.example.com/en/Default.aspx?Contact", HttpContext.Current.Response.RedirectLocation);
 		}
 
-		static void Redirect(Action action)
+		internal static void Redirect(Action action)
 		{
 			try { action(); }
 			catch (ThreadAbortException) { Thread.ResetAbort(); }

@@ -105,6 +105,7 @@ namespace DravaTor.Web
 		public void Add(int product, double count, DbConnection conn)
 		{
 			bool add = true;
+			uptodate = false;
 
 			foreach (DataRow row in items.Rows)
 				if ((int)row["product"] == product)
@@ -149,6 +150,7 @@ namespace DravaTor.Web
 
 		public void Update(int product, double count, DbConnection conn)
 		{
+			uptodate = false;
 			if (count == 0)
 				Remove(product, conn);
 			else
@@ -169,6 +171,7 @@ namespace DravaTor.Web
 
 		public void Remove(int product, DbConnection conn)
 		{
+			uptodate = false;
 			for (int i=0; i < items.Rows.Count; i++)
 				if ((int)items.Rows[i]["product"] == product)
 				{
@@ -194,6 +197,7 @@ namespace DravaTor.Web
 			}
 
 			items.Rows.Clear();
+			uptodate = false;
 		}
 
 		public double Price
