@@ -11,16 +11,16 @@ fi
 . /etc/firebird/3.0/SYSDBA.password
 tmp=/var/lib/firebird/3.0/data/users_tmp.fdb
 rm -f "$tmp"
-isql-fb -q -ch UTF8 <<SQL
+isql-fb -b -q -ch UTF8 <<SQL
 CREATE DATABASE 'localhost:$tmp' USER 'SYSDBA' PASSWORD '$ISC_PASSWORD';
 CREATE OR ALTER USER dravator PASSWORD 'dravator' GRANT ADMIN ROLE;
 COMMIT;
 DROP DATABASE;
 SQL
 if [ -f "$db" ]; then
-	echo "DROP DATABASE;" | isql-fb -q -user dravator -password dravator "localhost:$db"
+	echo "DROP DATABASE;" | isql-fb -b -q -user dravator -password dravator "localhost:$db"
 fi
-isql-fb -q -ch UTF8 <<SQL
+isql-fb -b -q -ch UTF8 <<SQL
 CREATE DATABASE 'localhost:$db' USER 'dravator' PASSWORD 'dravator' ROLE 'RDB\$ADMIN' DEFAULT CHARACTER SET WIN1250;
 INPUT '$here/dravator.sql';
 SQL

@@ -26,7 +26,9 @@ namespace SiteHost
 				HttpListenerContext context = listener.GetContext();
 				string[] headers;
 				int status;
-				byte[] body = site.Process(context.Request.Url.AbsolutePath.TrimStart('/'), context.Request.Url.Query.TrimStart('?'), context.Request.UserAgent ?? "", context.Request.RemoteEndPoint.Address.ToString(), out status, out headers);
+				MemoryStream posted = new MemoryStream();
+				context.Request.InputStream.CopyTo(posted);
+				byte[] body = site.Process(context.Request.HttpMethod, context.Request.Url.AbsolutePath.TrimStart('/'), context.Request.Url.Query.TrimStart('?'), context.Request.Headers.ToString(), posted.ToArray(), context.Request.RemoteEndPoint.Address.ToString(), out status, out headers);
 				context.Response.StatusCode = status;
 				for (int i = 0; i < headers.Length; i += 2)
 					if (headers[i] == "Location") context.Response.RedirectLocation = headers[i + 1];
@@ -38,18 +40,18 @@ namespace SiteHost
 	}
 
 	/// <summary>
-	/// The site's ASP.NET application domain: runs one GET request and returns its answer.
+	/// The site's ASP.NET application domain: runs one request and returns its answer.
 	/// </summary>
 	public class Site : MarshalByRefObject
 	{
-		public byte[] Process(string page, string query, string userAgent, string remoteAddress, out int status, out string[] headers)
+		public byte[] Process(string method, string page, string query, string headers, byte[] body, string remoteAddress, out int status, out string[] responseHeaders)
 		{
 			StringWriter output = new StringWriter();
-			Request request = new Request(page.Length == 0 ? "Default.aspx" : page, query, userAgent, remoteAddress, output);
+			Request request = new Request(method, page.Length == 0 ? "Default.aspx" : page, query, headers, body, remoteAddress, output);
 			HttpRuntime.ProcessRequest(request);
 			request.Done.WaitOne();
 			status = request.Status;
-			headers = request.Headers.ToArray();
+			responseHeaders = request.Headers.ToArray();
 			return Encoding.UTF8.GetBytes(output.ToString());
 		}
 
@@ -61,18 +63,27 @@ namespace SiteHost
 
 	class Request : SimpleWorkerRequest
 	{
-		string userAgent, remoteAddress;
+		string method, remoteAddress;
+		byte[] body;
+		Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		public int Status = 200;
 		public List<string> Headers = new List<string>();
 		public System.Threading.ManualResetEvent Done = new System.Threading.ManualResetEvent(false);
 
-		public Request(string page, string query, string userAgent, string remoteAddress, TextWriter output) : base(page, query, output)
+		public Request(string method, string page, string query, string headers, byte[] body, string remoteAddress, TextWriter output) : base(page, query, output)
 		{
-			this.userAgent = userAgent;
+			this.method = method;
+			this.body = body;
 			this.remoteAddress = remoteAddress;
+			foreach (string line in headers.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+				if (line.IndexOf(':') != -1) requestHeaders[line.Substring(0, line.IndexOf(':'))] = line.Substring(line.IndexOf(':') + 1).Trim();
 		}
 
-		public override string GetKnownRequestHeader(int index) { return index == HeaderUserAgent ? userAgent : base.GetKnownRequestHeader(index); }
+		public override string GetHttpVerbName() { return method; }
+		public override byte[] GetPreloadedEntityBody() { return body; }
+		public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+		public override string GetKnownRequestHeader(int index) { string value; return requestHeaders.TryGetValue(GetKnownRequestHeaderName(index), out value) ? value : null; }
+		public override string GetUnknownRequestHeader(string name) { string value; return requestHeaders.TryGetValue(name, out value) ? value : null; }
 		public override string GetRemoteAddress() { return remoteAddress; }
 		public override void SendStatus(int statusCode, string statusDescription) { Status = statusCode; }
 		public override void SendKnownResponseHeader(int index, string value) { Headers.Add(GetKnownResponseHeaderName(index)); Headers.Add(value); }
