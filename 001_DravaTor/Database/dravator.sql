@@ -48,6 +48,9 @@ CREATE TABLE ssynchronization_ids (id int NOT NULL PRIMARY KEY, form int DEFAULT
 CREATE GENERATOR ssynchronization_ids2_GEN;
 CREATE TABLE ssynchronization_ids2 (id int NOT NULL PRIMARY KEY, form int DEFAULT NULL, finalid int DEFAULT NULL, id2 int DEFAULT NULL);
 
+CREATE GENERATOR susers_vfc_GEN;
+CREATE TABLE susers_vfc (id int NOT NULL PRIMARY KEY, userid int DEFAULT NULL, query int DEFAULT NULL, history int DEFAULT NULL, sortid int DEFAULT NULL, type__ int DEFAULT NULL, columnid int DEFAULT NULL, selectedvalue varchar(250) DEFAULT NULL, selectedvalue_mobile varchar(250) DEFAULT NULL, search varchar(5) DEFAULT NULL, selectedpage int DEFAULT NULL, selectedfrom int DEFAULT NULL, selectedrank int DEFAULT NULL);
+
 /* The forms of users, user groups and holidays. */
 CREATE GENERATOR susers_GEN;
 CREATE TABLE susers (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL, account varchar(250) DEFAULT NULL, loginname varchar(250) DEFAULT NULL, password__ varchar(250) DEFAULT NULL, fullname varchar(250) DEFAULT NULL, lng varchar(10) DEFAULT NULL, email varchar(250) DEFAULT NULL, synchro varchar(5) DEFAULT NULL);

@@ -263,6 +263,45 @@ namespace DravaTor.Tests
 		}
 
 		[Fact]
+		public void ColumnsCreateResizeConvertRenameAndDelete()
+		{
+			DbConnection conn = Db.Open();
+			DbCommand cmd = new DbCommand(conn);
+			int form = new Random().Next(1000, 100000);
+			string name = Db.Unique("ng_k");
+			CreateForm(conn, name, form, "ng_note", "TextBox", "String");
+			int id = new DataSaver("scolumns", 0, cmd, "form", form, "dbname", "ng_code", "type", "TextBox", "validation", "String", "maxlength", 20).Execute();
+			MultipleDataSaver ds = new MultipleDataSaver();
+			new DbColumn(id, "ng_code", "varchar(20)", false, null, null, conn).Create(form, name, null, cmd, ds);
+			Assert.True(DbColumn.Exists("ng_code", name + "_history", cmd));
+			Assert.Equal("ng_code0", DbColumn.UniqueName("Code", name, true, cmd));
+			new DataSaver(name, 0, cmd, "ng_code", "12345678").Execute();
+
+			int length = 20;
+			DbColumn.Resize(id, "ng_code", form, name, "TextBox", "String", false, null, ref length, 40, "{0} {1}", conn, ds);
+			ds.Execute(conn);
+			conn = Db.Open();
+			Assert.Equal(40, DbColumn.Length("ng_code", name, DbType.String, conn));
+			Assert.Equal("8 12345678", Assert.ThrowsAny<Exception>(() => DbColumn.Resize(id, "ng_code", form, name, "TextBox", "String", false, null, ref length, 5, "{0} {1}", conn, ds)).Message);
+
+			DbColumn.Convert(id, "ng_code", form, name, "TextBox", "String", false, null, 40, "Integer", "{0} {1}", conn);
+			conn = Db.Open();
+			Assert.Equal(12345678, Data.Get("SELECT ng_code FROM " + name, conn).Rows[0][0]);
+
+			ds = new MultipleDataSaver();
+			DbColumn.Rename("ng_code", "ng_number", form, name, false, conn.Driver, ds);
+			DbColumn.Delete(0, "ng_note", form, name, false, conn.Driver, ds);
+			ds.Execute(conn);
+			conn = Db.Open();
+			cmd = new DbCommand(conn);
+			Assert.True(DbColumn.Exists("ng_number", name, cmd));
+			Assert.False(DbColumn.Exists("ng_note", name + "_history", cmd));
+			// Firebird's reserved column names get "__" in commands.
+			Assert.Equal("SELECT type__, value__ FROM t WHERE type=@type__", new DbCommand("SELECT type, value FROM t WHERE type=@type", conn).CommandText);
+			conn.Close();
+		}
+
+		[Fact]
 		public void AutoSumAddsUpMatchingChildRows()
 		{
 			DbConnection conn = Db.Open();

@@ -250,6 +250,18 @@ namespace DravaTor.Tests
 		}
 
 		[Fact]
+		public void VatRatesInFormulaText()
+		{
+			DravaTorUser user = new DravaTorUser();
+			string value = "ngvatrates(\"CZ\", \"2012-06-01\")";
+			StringAnalyzer.Eval(ref value, null, user, null);
+			Assert.Equal("20;14;0", value);
+			Assert.Equal("21", DravaTor.Finance.DPH.ngdph(new[] { "2020-01-01" }));
+			Assert.Equal(new[] { 0, 0 }, DravaTor.Finance.VAT.Rates("CZ", new DateTime(2000, 1, 1)));
+			Assert.Contains("DE", DravaTor.Finance.VAT.ngvat().Split(';'));
+		}
+
+		[Fact]
 		public void LanguagesFallBackToEnglish()
 		{
 			Assert.Equal("cs", Language.Convert("cz"));
