@@ -40,7 +40,7 @@ namespace System
 		/// The requested path with its query string.
 		/// </summary>
 		public static string Page_FullQueryStringAndPath {
-			get { return HttpContext.Current == null ? "" : HttpContext.Current.Request.Url.PathAndQuery; }
+			get { return Request == null ? "" : Request.Url.PathAndQuery; }
 		}
 	
 		static HttpRequest Request {
