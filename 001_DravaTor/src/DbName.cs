@@ -18,10 +18,10 @@ namespace DravaTor
 		/// The A1/A2 and B1/B2 arrays are parallel. Index j of one array maps to index j of its
 		/// partner, so entries must be added to or removed from both at the same position.
 		/// </summary>
-		internal static string[] FbSystemColumnsA1 = { "action", "active", "date", "exception", "filter", "page", "password", "rows", "size", "time", "type", "value" },
-			FbSystemColumnsA2 = { "action" + FbExtension, "active" + FbExtension, "date" + FbExtension, "exception" + FbExtension, "filter" + FbExtension, "page" + FbExtension, "password" + FbExtension, "rows" + FbExtension, "size" + FbExtension, "time" + FbExtension, "type" + FbExtension, "value" + FbExtension },
-			FbSystemColumnsB1 = { "@action", "@active", "@date", "@exception", "@filter", "@page", "@password", "@rows", "@size", "@time", "@type", "@value" },
-			FbSystemColumnsB2 = { "@action" + FbExtension, "@active" + FbExtension, "@date" + FbExtension, "@exception" + FbExtension, "@filter" + FbExtension, "@page" + FbExtension, "@password" + FbExtension, "@rows" + FbExtension, "@size" + FbExtension, "@time" + FbExtension, "@type" + FbExtension, "@value" + FbExtension };
+		internal static string[] FbSystemColumnsA1 = { "action", "active", "count", "date", "exception", "filter", "page", "password", "rows", "size", "time", "type", "value" },
+			FbSystemColumnsA2 = { "action" + FbExtension, "active" + FbExtension, "count" + FbExtension, "date" + FbExtension, "exception" + FbExtension, "filter" + FbExtension, "page" + FbExtension, "password" + FbExtension, "rows" + FbExtension, "size" + FbExtension, "time" + FbExtension, "type" + FbExtension, "value" + FbExtension },
+			FbSystemColumnsB1 = { "@action", "@active", "@count", "@date", "@exception", "@filter", "@page", "@password", "@rows", "@size", "@time", "@type", "@value" },
+			FbSystemColumnsB2 = { "@action" + FbExtension, "@active" + FbExtension, "@count" + FbExtension, "@date" + FbExtension, "@exception" + FbExtension, "@filter" + FbExtension, "@page" + FbExtension, "@password" + FbExtension, "@rows" + FbExtension, "@size" + FbExtension, "@time" + FbExtension, "@type" + FbExtension, "@value" + FbExtension };
 		static Hashtable map = null;
 		static int _truncateIndex = 0;
 
@@ -672,7 +672,10 @@ namespace DravaTor
 					trans = conn.SqlConnection.BeginTransaction(iso);
 					break;
 				case DbDriver.Firebird:
-					trans3 = conn.FbConnection.BeginTransaction(iso);
+					// Waits for locks, as SqlClient does: the provider's own transactions do not,
+					// and fail DDL with "object ... is in use" on a table whose rows a connection
+					// of the pool has changed.
+					trans3 = conn.FbConnection.BeginTransaction(new FirebirdSql.Data.FirebirdClient.FbTransactionOptions { TransactionBehavior = FirebirdSql.Data.FirebirdClient.FbTransactionBehavior.Wait | (iso == IsolationLevel.Serializable ? FirebirdSql.Data.FirebirdClient.FbTransactionBehavior.Consistency : iso == IsolationLevel.RepeatableRead || iso == IsolationLevel.Snapshot ? FirebirdSql.Data.FirebirdClient.FbTransactionBehavior.Concurrency : FirebirdSql.Data.FirebirdClient.FbTransactionBehavior.ReadCommitted | FirebirdSql.Data.FirebirdClient.FbTransactionBehavior.RecVersion) });
 					break;
 			}
 		}

@@ -29,8 +29,9 @@ namespace DravaTor
 			switch (driver) {
 				case DbDriver.SqlServer: value = value.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]"); break;
 				case DbDriver.DataView: value = value.Replace("[", "[[]").Replace("]", "[]]").Replace("%", "[%]").Replace("*", "[*]"); break;
+				case DbDriver.Firebird: value = value.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"); break;
 			}
-			return ToString((leadingPercent ? "%" : "") + value + (trailingPercent ? "%" : ""), driver);
+			return ToString((leadingPercent ? "%" : "") + value + (trailingPercent ? "%" : ""), driver) + (driver == DbDriver.Firebird ? " ESCAPE '\\'" : "");
 		}
 
 		/// <summary>

@@ -141,14 +141,14 @@ namespace DravaTor.Tests
 			Assert.Equal(1, id);
 			string value;
 			Assert.Equal(1, DbColumn.MaxDataLength("ng_name", name, out value, conn));
-
+			// The connection that changed a row renames the table.
+			new DataSaver(name, id, cmd, "value", 6).Execute();
+			cmd.Dispose();
 			string renamed = name + "r";
-			conn.Close();
-			conn = Db.Open();
-			cmd = new DbCommand(conn);
 			DbForm.Rename(name, renamed, 1, conn);
+			cmd = new DbCommand(conn);
 			Assert.False(DbForm.Exists(name, cmd));
-			Assert.Equal(5, Data.ExecuteScalar2("SELECT value FROM " + renamed + " WHERE id = 1", conn));
+			Assert.Equal(6, Data.ExecuteScalar2("SELECT value FROM " + renamed + " WHERE id = 1", conn));
 
 			MultipleDataSaver drop = new MultipleDataSaver();
 			DbForm.Delete(form, renamed, 1, false, conn.Driver, drop);

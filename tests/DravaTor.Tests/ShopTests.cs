@@ -84,6 +84,33 @@ namespace DravaTor.Tests
 		}
 
 		[Fact]
+		public void BasketOfReturningCustomerIsRestored() { WebHost.Run(GetType(), nameof(BasketOfReturningCustomerIsRestored_)); }
+		static void BasketOfReturningCustomerIsRestored_()
+		{
+			string login = Db.Unique("bob");
+			TestRequest.Start("Default.aspx", "Basket", "Gecko");
+			DbConnection conn = new DbConnection();
+			conn.Open();
+			Assert.True(Customer.Register("Bob", "Ray", "bob@example.com", login, "pw"));
+			Customer.Basket.Add(9502, 5, conn);
+			Customer.Basket.Add(9503, 3, conn);
+			Customer.Logout();
+			Customer.Basket.Add(9501, 1, conn);
+			WebTests.Redirect(() => Customer.Login(login, "pw"));
+			DataTable products = new DataTable();
+			products.Columns.Add("id", typeof(int));
+			products.Columns.Add("ng_cena", typeof(double));
+			products.Rows.Add(9501, 10.0);
+			products.Rows.Add(9502, 2.5);
+			products.Rows.Add(9503, 0.99);
+			Customer.Basket.UpdatePrice(Data.Hashtable(products), "ng_cena");
+			Assert.Equal(3, Customer.Basket.Items.Count);
+			Assert.Equal(25.47, Customer.Basket.Price, 2);
+			Assert.Matches("title=\"Delete\"><img [^>]*></a>$", Customer.Basket.Html(0, false, new DravaTorUser()));
+			conn.Close();
+		}
+
+		[Fact]
 		public void AttachmentsAreCopiedAndLinked() { WebHost.Run(GetType(), nameof(AttachmentsAreCopiedAndLinked_)); }
 		static void AttachmentsAreCopiedAndLinked_()
 		{
@@ -199,13 +226,14 @@ namespace DravaTor.Tests
 		{
 			Arguments args = new Arguments("width=10, title=\"a, b\"");
 			Assert.Equal("10", args.Value("width"));
-			Assert.Equal("\"a, b\"", args.Value("title"));
+			Assert.Equal("a, b", args.Value("title"));
 			Assert.Null(args.Value("height"));
 			Link link = new Link("www.example.com \"Example site\"");
 			Assert.Equal("http://www.example.com", link.Href());
 			Assert.Equal("\"Example site\"", link.Title);
 			Assert.StartsWith("mailto:%", new Link("a@b.c").Href());
 			Assert.Equal("Contact", new Link("<a href=\"Contact\">x</a> more").Url);
+			Assert.Equal("<a href=\"http://www.example.com\" class=\"big red\">\"Example site\"</a>", link.Html(new Arguments("class=\"big red\"")));
 		}
 
 		[Fact]

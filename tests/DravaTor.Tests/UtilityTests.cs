@@ -67,6 +67,8 @@ namespace DravaTor.Tests
 			Assert.Equal("”<b>x</b>”", en.InDoubleQuotes("x", true));
 			Assert.Equal("-01:30", en.FormatDateTime("-1:30", false, Parser.Format.TimeWithPadding, false));
 			Assert.Equal("Mon 06/01/2031 14:05", en.FormatDateTime(date, false, Parser.Format.DateTimeWithDayAbbreviation, false));
+			Assert.Equal("1 day 2 hours 3 minutes 0 seconds", en.FormatTimeSpan(new TimeSpan(1, 2, 3, 0)));
+			Assert.Equal("2 months", en.FormatMonths(2));
 
 			DbConnection conn = Db.Open();
 			int id = new DataSaver("susers", 0, new DbCommand(conn), "loginname", Db.Unique("cs"), "lng", "cs").Execute();
@@ -155,8 +157,17 @@ namespace DravaTor.Tests
 		{
 			Search search = new Search("red \"big car\" or blue", "en", DbDriver.Firebird);
 			Assert.Equal(new[] { "red", "big car", "or", "blue" }, Search.Words(search.Text));
-			Assert.Equal("((ng_text LIKE '%red%') AND (ng_text LIKE '%big car%') OR (ng_text LIKE '%blue%'))", search.Condition("ng_text"));
+			Assert.Equal("((ng_text LIKE '%red%' ESCAPE '\\') AND (ng_text LIKE '%big car%' ESCAPE '\\') OR (ng_text LIKE '%blue%' ESCAPE '\\'))", search.Condition("ng_text"));
 			Assert.Equal("((t LIKE N'%50[%]%'))", new Search("50%", "en", DbDriver.SqlServer).Condition("t"));
+			// On Firebird too, % and _ of the search text are found as they are.
+			string word = Db.Unique("w");
+			DbConnection conn = Db.Open();
+			DbCommand cmd = new DbCommand(conn);
+			foreach (string name in new[] { word + "50% off", word + "500 items", word + "5_0" })
+				new DataSaver("susergroups", 0, cmd, "name", name).Execute();
+			Assert.Equal(word + "50% off", Data.ExecuteScalar("SELECT name FROM susergroups WHERE " + new Search(word + "50%", "en", DbDriver.Firebird).Condition("name"), conn));
+			Assert.Equal(word + "5_0", Data.ExecuteScalar("SELECT name FROM susergroups WHERE " + new Search(word + "5_", "en", DbDriver.Firebird).Condition("name"), conn));
+			conn.Close();
 			Assert.True(search.IsPartOf("<p>A RED and BIG CAR</p>"));
 			Assert.False(new Search("red car", "en", DbDriver.Firebird).IsPartOf("red bike"));
 			Assert.Contains("<b>red</b>", search.Highlight("a red house"));

@@ -65,8 +65,9 @@ namespace DravaTor.Tests
 		{
 			TestRequest.Start("Default.aspx", "", "Gecko");
 			Assert.Equal("<a name=\"top\"></a>", Page.Eval("[[Anchor:top]]", null));
-			Assert.Equal("<img src=\"a.png\" alt=\"A\" border=\"0\" align=\"left\">", Page.Eval("[[Image:a.png|alt=A]]", null));
 			Assert.Equal("<iframe src=\"x.html\" width=\"100\" height=\"50\" scrolling=\"no\" frameborder=\"0\"></iframe>", Page.Eval("[[Frame:x.html|height=50]]", null));
+			Assert.Equal("<img src=\"a.png\" alt=\"A b\" width=\"20\" border=\"0\" align=\"left\">", Page.Eval("[[Image:a.png|alt=\"A b\",width=\"20\"]]", null));
+			Assert.Equal("<iframe src=\"x.html\" width=\"300\" height=\"50\" scrolling=\"no\" frameborder=\"0\"></iframe>", Page.Eval("[[Frame:x.html|width=\"300\",height=50]]", null));
 			Assert.Equal("Go <a href=\"Default.aspx?Contact\">Contact us</a>.", Page.Eval("Go [[Contact Contact us]].", null));
 			Assert.Equal("\"[[Contact]]\"", Page.Eval("\"[[Contact]]\"", null));
 			ObjectEvaluator evaluator = (name, args, p) => name == "Contact" ? "<b>" + args.Value("x") + "</b>" : null;

@@ -3,7 +3,7 @@ using System;
 namespace DravaTor.Web
 {
 	/// <summary>
-	/// One name=value pair of Arguments.
+	/// One name=value pair of Arguments; a value given in quotes is the text between them.
 	/// </summary>
 	public class Argument
 	{
@@ -13,7 +13,7 @@ namespace DravaTor.Web
 		public Argument(string name, string value)
 		{
 			Name = name;
-			Value = value;
+			Value = value.Length > 1 && value[0] == '"' && value[value.Length - 1] == '"' ? value.Substring(1, value.Length - 2) : value;
 		}
 	}
 }

@@ -307,7 +307,7 @@ namespace DravaTor.Web
 			sb.Append(DomLib.IsGecko || DomLib.IsSafari ? "texttop" : "absmiddle");
 			sb.Append("\" alt=\"");
 			sb.Append(user.dictionary["Delete"]);
-			sb.Append("\">");
+			sb.Append("\"></a>");
 
 			if (!modifyCount)
 				return sb.ToString();
