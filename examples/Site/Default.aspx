@@ -4,6 +4,7 @@
 <script runat="server">
 	DbConnection conn;
 	Pages pages;
+	string menu, content;
 
 	void Page_Load(object sender, EventArgs e)
 	{
@@ -11,11 +12,14 @@
 		conn.Open();
 		pages = new Pages(Config.PageIdentifier, conn);
 		pages.Active.LogVisit(conn);
+		menu = new DravaTor.Web.Menu(pages.Active, "ng_webovastranka", MenuStyle.Default).Eval(pages);
+		content = pages.Eval(pages.Active.Content(-1), null, true);
+		// Registers the scripts that the content needs and the processing time, which the server form writes.
+		pages.Dispose(this);
 	}
 
 	void Page_Unload(object sender, EventArgs e)
 	{
-		pages.Dispose(this);
 		conn.Close();
 		conn.Dispose();
 	}
@@ -23,8 +27,10 @@
 <html>
 <head><%= pages.Active.Title %></head>
 <body>
-<%= new DravaTor.Web.Menu(pages.Active, "ng_webovastranka", MenuStyle.Default).Eval(pages) %>
+<form runat="server">
+<%= menu %>
 <h1><%= Html.Encode(pages.Active.Name) %></h1>
-<%= pages.Eval(pages.Active.Content(-1), null, true) %>
+<%= content %>
+</form>
 </body>
 </html>

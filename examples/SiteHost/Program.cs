@@ -28,7 +28,7 @@ namespace SiteHost
 				int status;
 				MemoryStream posted = new MemoryStream();
 				context.Request.InputStream.CopyTo(posted);
-				byte[] body = site.Process(context.Request.HttpMethod, context.Request.Url.AbsolutePath.TrimStart('/'), context.Request.Url.Query.TrimStart('?'), context.Request.Headers.ToString(), posted.ToArray(), context.Request.RemoteEndPoint.Address.ToString(), out status, out headers);
+				byte[] body = site.Process(context.Request.HttpMethod, context.Request.Url.AbsolutePath.TrimStart('/'), context.Request.Url.Query.TrimStart('?'), context.Request.Url.Port, context.Request.Headers.ToString(), posted.ToArray(), context.Request.RemoteEndPoint.Address.ToString(), out status, out headers);
 				context.Response.StatusCode = status;
 				for (int i = 0; i < headers.Length; i += 2)
 					if (headers[i] == "Location") context.Response.RedirectLocation = headers[i + 1];
@@ -44,15 +44,14 @@ namespace SiteHost
 	/// </summary>
 	public class Site : MarshalByRefObject
 	{
-		public byte[] Process(string method, string page, string query, string headers, byte[] body, string remoteAddress, out int status, out string[] responseHeaders)
+		public byte[] Process(string method, string page, string query, int port, string headers, byte[] body, string remoteAddress, out int status, out string[] responseHeaders)
 		{
-			StringWriter output = new StringWriter();
-			Request request = new Request(method, page.Length == 0 ? "Default.aspx" : page, query, headers, body, remoteAddress, output);
+			Request request = new Request(method, page.Length == 0 ? "Default.aspx" : page, query, port, headers, body, remoteAddress);
 			HttpRuntime.ProcessRequest(request);
 			request.Done.WaitOne();
 			status = request.Status;
 			responseHeaders = request.Headers.ToArray();
-			return Encoding.UTF8.GetBytes(output.ToString());
+			return request.Output.ToArray();
 		}
 
 		public override object InitializeLifetimeService()
@@ -61,18 +60,26 @@ namespace SiteHost
 		}
 	}
 
+	/// <summary>
+	/// One request: the whole path names the file (a page in a folder has no path info), and the
+	/// answer, a page or a static file, is kept as bytes.
+	/// </summary>
 	class Request : SimpleWorkerRequest
 	{
-		string method, remoteAddress;
+		string method, page, remoteAddress;
+		int port;
 		byte[] body;
 		Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		public int Status = 200;
 		public List<string> Headers = new List<string>();
+		public MemoryStream Output = new MemoryStream();
 		public System.Threading.ManualResetEvent Done = new System.Threading.ManualResetEvent(false);
 
-		public Request(string method, string page, string query, string headers, byte[] body, string remoteAddress, TextWriter output) : base(page, query, output)
+		public Request(string method, string page, string query, int port, string headers, byte[] body, string remoteAddress) : base(page, query, TextWriter.Null)
 		{
 			this.method = method;
+			this.page = page;
+			this.port = port;
 			this.body = body;
 			this.remoteAddress = remoteAddress;
 			foreach (string line in headers.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
@@ -85,6 +92,21 @@ namespace SiteHost
 		public override string GetKnownRequestHeader(int index) { string value; return requestHeaders.TryGetValue(GetKnownRequestHeaderName(index), out value) ? value : null; }
 		public override string GetUnknownRequestHeader(string name) { string value; return requestHeaders.TryGetValue(name, out value) ? value : null; }
 		public override string GetRemoteAddress() { return remoteAddress; }
+		public override int GetLocalPort() { return port; }
+		public override string GetUriPath() { return "/" + page; }
+		public override string GetFilePath() { return "/" + page; }
+		public override string GetPathInfo() { return ""; }
+		public override string GetFilePathTranslated() { return Path.Combine(GetAppPathTranslated(), page); }
+		public override void SendResponseFromMemory(byte[] data, int length) { Output.Write(data, 0, length); }
+		public override void SendResponseFromFile(string filename, long offset, long length)
+		{
+			using (FileStream file = File.OpenRead(filename)) {
+				file.Seek(offset, SeekOrigin.Begin);
+				byte[] data = new byte[length < 0 ? file.Length - offset : length];
+				file.Read(data, 0, data.Length);
+				Output.Write(data, 0, data.Length);
+			}
+		}
 		public override void SendStatus(int statusCode, string statusDescription) { Status = statusCode; }
 		public override void SendKnownResponseHeader(int index, string value) { Headers.Add(GetKnownResponseHeaderName(index)); Headers.Add(value); }
 		public override void SendUnknownResponseHeader(string name, string value) { Headers.Add(name); Headers.Add(value); }
