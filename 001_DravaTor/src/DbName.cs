@@ -660,10 +660,12 @@ namespace DravaTor
 		private DbDriver driver;
 		private System.Data.SqlClient.SqlTransaction trans;
 		private FirebirdSql.Data.FirebirdClient.FbTransaction trans3;
+		private IsolationLevel iso;
 
 		public DbTransaction(DbConnection conn, IsolationLevel iso)
 		{
 			driver = conn.Driver;
+			this.iso = iso;
 			switch (driver)
 			{
 				// The default branch covers all non-Firebird drivers, so only one of trans and
@@ -689,7 +691,8 @@ namespace DravaTor
 					default:
 						return trans.IsolationLevel;
 					case DbDriver.Firebird:
-						return trans3.IsolationLevel;
+						// A transaction begun from options does not know its level.
+						return iso;
 				}
 			}
 		}

@@ -114,6 +114,12 @@ namespace DravaTor.Tests
 			ms.Execute_IgnoreErrors(conn);
 			Assert.Equal(1, Data.ExecuteScalar2("SELECT COUNT(*) FROM susergroups WHERE name = '" + name + "'", conn));
 			Assert.False(File.Exists(file));
+			DbTransaction tr = conn.BeginTransaction();
+			Assert.Equal(IsolationLevel.ReadCommitted, tr.IsolationLevel);
+			tr.Rollback();
+			tr = conn.BeginTransaction(IsolationLevel.Serializable);
+			Assert.Equal(IsolationLevel.Serializable, tr.IsolationLevel);
+			tr.Rollback();
 			conn.Close();
 		}
 
