@@ -43,9 +43,10 @@ namespace DravaTor.Finance
 		public static int[] Rates(string country, DateTime date)
 		{
 			int[] result = new int[2];
+			country = country.Trim().ToUpper();
 			foreach (string rate in rates) {
 				string[] parts = rate.Split(' ');
-				if (parts[0] == country.Trim().ToUpper() && DateTime.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) <= date) {
+				if (parts[0] == country && DateTime.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) <= date) {
 					result[0] = int.Parse(parts[2]);
 					result[1] = int.Parse(parts[3]);
 				}
