@@ -14,6 +14,8 @@ CREATE TABLE stables (id int NOT NULL PRIMARY KEY, system varchar(5) DEFAULT NUL
 
 CREATE GENERATOR stables_lock_GEN;
 CREATE TABLE stables_lock (id int NOT NULL PRIMARY KEY, form int DEFAULT NULL, lock varchar(5) DEFAULT NULL, date__ timestamp DEFAULT NULL, loginname varchar(250) DEFAULT NULL);
+/* One lock row a form: DbLock.IsLocked of two users at once cannot both insert it. */
+CREATE UNIQUE INDEX stables_lock_form ON stables_lock (form);
 
 CREATE GENERATOR stables_rights_modify_GEN;
 CREATE TABLE stables_rights_modify (id int NOT NULL PRIMARY KEY, form int DEFAULT NULL, groupid int DEFAULT NULL, userid int DEFAULT NULL);

@@ -234,8 +234,9 @@ namespace DravaTor
 			DateTime execstart = DateTime.Now;
 
 			DbDataAdapter adapter = new DbDataAdapter(query, conn);
-			int duration = adapter.Fill(data);
-			adapter.Dispose();
+			int duration;
+			try { duration = adapter.Fill(data); }
+			finally { adapter.Dispose(); }
 
 			// The elapsed time includes the fill and is stored on the connection. Log is called
 			// only when a log path is set.
@@ -263,8 +264,9 @@ namespace DravaTor
 			DbDataAdapter adapter = new DbDataAdapter(query, conn);
 			// A timeout of 0 lets the command run with no time limit.
 			adapter.CommandTimeout = 0;
-			int duration = adapter.Fill(data);
-			adapter.Dispose();
+			int duration;
+			try { duration = adapter.Fill(data); }
+			finally { adapter.Dispose(); }
 
 			conn.lastQueryDuration = DateTime.Now - execstart;
 			if (conn.logPath != null)
@@ -290,8 +292,9 @@ namespace DravaTor
 			DbDataAdapter adapter = new DbDataAdapter(query, conn);
 			// Only maxRecords rows starting at startRecord are kept, loaded into a table named
 			// dbname.
-			int duration = adapter.Fill(dataset, startRecord, maxRecords, dbname);
-			adapter.Dispose();
+			int duration;
+			try { duration = adapter.Fill(dataset, startRecord, maxRecords, dbname); }
+			finally { adapter.Dispose(); }
 
 			conn.lastQueryDuration = DateTime.Now - execstart;
 			if (conn.logPath != null)
@@ -308,8 +311,9 @@ namespace DravaTor
 
 			DbDataAdapter adapter = new DbDataAdapter(query, conn);
 			adapter.CommandTimeout = 0;
-			int duration = adapter.Fill(dataset, startRecord, maxRecords, dbname);
-			adapter.Dispose();
+			int duration;
+			try { duration = adapter.Fill(dataset, startRecord, maxRecords, dbname); }
+			finally { adapter.Dispose(); }
 
 			conn.lastQueryDuration = DateTime.Now - execstart;
 			if (conn.logPath != null)
@@ -822,6 +826,7 @@ namespace DravaTor
 
 				string colbracket = col.DbName;
 				string val = colbracket;
+				bool complete = false;
 
 				if ((op >= 1 && op <= 8) || op == 13 || op == 14)
 				{
@@ -868,7 +873,7 @@ namespace DravaTor
 												val = colbracket + " IS NOT NULL AND "
 													+ (conn.Driver == DbDriver.SqlServer ? "dbo.JoinNtext" : "JoinText")
 													+ "(" + colbracket + ", " + ParserSql.ToString(ds[col2.DbName].ToString().Replace(';', '\t'), conn.Driver)
-													+ ") " + (op == 1 ? ">" : "=") + " 0";
+													+ ") > 0";
 											}
 											else
 												val = colbracket + " IN (" + value + ")";
@@ -889,7 +894,7 @@ namespace DravaTor
 												val = colbracket + " IS NOT NULL AND "
 													+ (conn.Driver == DbDriver.SqlServer ? "dbo.JoinNtext" : "JoinText")
 													+ "(" + colbracket + ", " + ParserSql.ToString(value.Replace(';', '\t'), conn.Driver)
-													+ ") " + (op == 1 ? ">" : "=") + " 0";
+													+ ") > 0";
 											}
 											else
 												val += ParserSql.ToString(value, op, col.Type, colbracket, conn.Driver);
@@ -966,6 +971,7 @@ namespace DravaTor
 								string lsubstr = sb.ToString().Substring(0, pos);
 								sb = new StringBuilder(); sb.Append(lsubstr);
 								val = prefix;
+								complete = true;
 							}
 							else
 							{
@@ -977,7 +983,7 @@ namespace DravaTor
 											val = colbracket + " IS NOT NULL AND "
 												+ (conn.Driver == DbDriver.SqlServer ? "dbo.JoinNtext" : "JoinText")
 												+ "(" + colbracket + ", " + ParserSql.ToString(prefix.Replace(';', '\t'), conn.Driver)
-												+ ") " + (op == 1 ? ">" : "=") + " 0";
+												+ ") > 0";
 										}
 										else
 											val += ParserSql.ToString(prefix, op, col.Type, colbracket, conn.Driver);
@@ -1047,7 +1053,8 @@ namespace DravaTor
 				else if (op == 10)
 					val += " IS NULL";
 
-				if (col.Type == "MultiListBox" && (op == 1 || op == 2 || op == 3 || op == 4 || op == 13 || op == 14))
+				// A complete condition was cut off with its "(", so it gets no ")".
+				if (!complete && col.Type == "MultiListBox" && (op == 1 || op == 2 || op == 3 || op == 4 || op == 13 || op == 14))
 					val += ")";
 
 				string rparenthesis = RightParenthesis(Parser.ToInt32(row["brackets_b"]));

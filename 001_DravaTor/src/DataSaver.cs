@@ -193,9 +193,9 @@ namespace DravaTor
 
 			DbDriver dd = cmd.Driver;
 			if (dd != DbDriver.Firebird) {
-				// Appended to the same batch so that @@IDENTITY is read straight after this insert
-				// on the same command.
-				s.Append(" SET @identity = @@IDENTITY");
+				// Appended to the same batch so that the identity of this insert, not of one made by a
+				// trigger, is read straight after it on the same command.
+				s.Append(" SET @identity = SCOPE_IDENTITY()");
 			}
 
 			cmd.CommandText = s.ToString();
@@ -233,14 +233,19 @@ namespace DravaTor
 		{
 			if (id != 0) {
 				// Inserts a row holding only the id, so the UPDATE below has a row to change. A
-				// failure, for instance when the row already exists, is swallowed.
+				// failure is swallowed only when the row already exists.
 				if (createIfNotExists) {
 					cmd.SetIdentity(formdbname, true);
+					Exception error = null;
 					try {
 						cmd.CommandText = "INSERT INTO " + formdbname + " (id) VALUES (" + id + ")";
 						cmd.ExecuteNonQuery();
-					} catch (Exception) {}
+					} catch (Exception ex) { error = ex; }
 					cmd.SetIdentity(formdbname, false);
+					if (error != null) {
+						cmd.CommandText = "SELECT COUNT(*) FROM " + formdbname + " WHERE id = " + id;
+						if (cmd.ExecuteScalar2() == 0) throw error;
+					}
 				}
 			}
 

@@ -214,6 +214,8 @@ namespace DravaTor
 			}
 			dr.Close();
 			
+			// A table of form 0 has no history table.
+			if (!DbForm.Exists(formdbname + "_history", cmd)) { cmd.Dispose(); return len; }
 			cmd.CommandText = "SELECT " + dbname + " FROM " + formdbname + "_history";
 			
 			dr = cmd.ExecuteReader();
@@ -434,32 +436,32 @@ namespace DravaTor
 			{
 				default:
 					ds.Add("ALTER TABLE " + formdbname + " ALTER COLUMN " + dbname + " " + type2);
-					ds.Add("ALTER TABLE " + formdbname + "_history ALTER COLUMN " + dbname + " " + type2);
+					if (form != 0) ds.Add("ALTER TABLE " + formdbname + "_history ALTER COLUMN " + dbname + " " + type2);
 					break;
 				case DbDriver.Firebird:
 					//increase column size
 					if (newlength > length)
 					{
 						ds.Add("ALTER TABLE " + formdbname + " ALTER " + dbname + " TYPE " + type2);
-						ds.Add("ALTER TABLE " + formdbname + "_history ALTER " + dbname + " TYPE " + type2);
+						if (form != 0) ds.Add("ALTER TABLE " + formdbname + "_history ALTER " + dbname + " TYPE " + type2);
 					}
 					else //decrease column size
 					{
 						// Firebird cannot shrink a column in place, so a temporary column "x" is
 						// added, filled, the old column dropped and "x" renamed to the old name.
 						ds.Add("ALTER TABLE " + formdbname + " ADD " + DbColumn.Definition("x", type2, null, conn));
-						ds.Add("ALTER TABLE " + formdbname + "_history ADD " + DbColumn.Definition("x", type2, null, conn));
+						if (form != 0) ds.Add("ALTER TABLE " + formdbname + "_history ADD " + DbColumn.Definition("x", type2, null, conn));
 						// The commit between adding "x" and filling it lets the following UPDATE
 						// statements see the new column.
 						ds.Add(new DbCommit());
 
 						ds.Add("UPDATE " + formdbname + " SET x = " + dbname);
-						ds.Add("UPDATE " + formdbname + "_history SET x = " + dbname);
+						if (form != 0) ds.Add("UPDATE " + formdbname + "_history SET x = " + dbname);
 
 						ds.Add("ALTER TABLE " + formdbname + " DROP " + dbname);
-						ds.Add("ALTER TABLE " + formdbname + "_history DROP " + dbname);
+						if (form != 0) ds.Add("ALTER TABLE " + formdbname + "_history DROP " + dbname);
 						ds.Add("ALTER TABLE " + formdbname + " ALTER x TO " + dbname);
-						ds.Add("ALTER TABLE " + formdbname + "_history ALTER x TO " + dbname);
+						if (form != 0) ds.Add("ALTER TABLE " + formdbname + "_history ALTER x TO " + dbname);
 					}
 					break;
 			}

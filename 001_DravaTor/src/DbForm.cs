@@ -367,21 +367,27 @@ namespace DravaTor
         public static void Rename(string dbname, string dbname2, int indexpid, DbConnection conn)
         {
             DbCommand cmd = new DbCommand(conn);
-            if (Exists(dbname, cmd))
+            try
             {
-                int formId = Data.FormId(dbname, conn);
-                if (formId != 0)
+                if (Exists(dbname, cmd))
                 {
-                    // The catalogue row is updated before the table DDL is run.
-                    cmd.CommandText = "UPDATE stables SET dbname = " + ParserSql.ToString(dbname2) + " WHERE id = " + formId;
-                    cmd.ExecuteNonQuery();
-                    MultipleDataSaver ds = new MultipleDataSaver();
-                    Rename(formId, ref dbname, dbname2, indexpid, conn, ds);
-                    // The queued DbCommit needs the transaction that Execute(conn) opens.
-                    ds.Execute(conn);
+                    int formId = Data.FormId(dbname, conn);
+                    if (formId != 0)
+                    {
+                        // The catalogue row is updated before the table DDL is run.
+                        cmd.CommandText = "UPDATE stables SET dbname = " + ParserSql.ToString(dbname2) + " WHERE id = " + formId;
+                        cmd.ExecuteNonQuery();
+                        MultipleDataSaver ds = new MultipleDataSaver();
+                        Rename(formId, ref dbname, dbname2, indexpid, conn, ds);
+                        // The queued DbCommit needs the transaction that Execute(conn) opens.
+                        ds.Execute(conn);
+                    }
                 }
             }
-            cmd.Dispose();
+            finally
+            {
+                cmd.Dispose();
+            }
         }
     }
 }

@@ -29,11 +29,14 @@ namespace DravaTor
             this.LoginName = "";
             DbCommand cmd = new DbCommand(this.conn);
             // The read and the claim share one transaction, so the check and the set happen
-            // together.
+            // together: the row is read with an update lock, and a second row for the form is
+            // refused by the unique index on form.
             cmd.Transaction = this.conn.BeginTransaction();
             try
             {
-                cmd.CommandText = "SELECT id, lock, date, loginname FROM stables_lock WHERE form = " + this.form;
+                cmd.CommandText = this.conn.Driver == DbDriver.Firebird
+                    ? "SELECT id, lock, date, loginname FROM stables_lock WHERE form = " + this.form + " WITH LOCK"
+                    : "SELECT id, lock, date, loginname FROM stables_lock WITH (UPDLOCK, HOLDLOCK) WHERE form = " + this.form;
                 DbDataReader reader = cmd.ExecuteReader();
                 if (reader.Read())
                 {

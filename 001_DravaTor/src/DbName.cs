@@ -101,9 +101,9 @@ namespace DravaTor
 			}
 
 			// Each reserved word is renamed only where it stands alone. It must be preceded by
-			// ',', '.', ' ', '(' or '@' and followed by ',', ' ' or ')', so "datetime" or "mytype"
-			// stay unchanged. Example: "SELECT type, value FROM t WHERE type=@type" becomes
-			// "SELECT type__, value__ FROM t WHERE type=@type__".
+			// ',', '.', ' ', '(', '@', '=', '<' or '>' and followed by ',', ' ', ')', '=', '<', '>'
+			// or '!', so "datetime" or "mytype" stay unchanged. Example: "SELECT type, value FROM t
+			// WHERE type=@type" becomes "SELECT type__, value__ FROM t WHERE type__=@type__".
 			foreach (string tn in FbSystemColumnsA1)
 			{
 				int num = 0;
@@ -122,7 +122,10 @@ namespace DravaTor
 						case ' ':
 						case '(':
 						case '@':
-							if (right_char == ',' || right_char == ' ' || right_char == ')')
+						case '=':
+						case '<':
+						case '>':
+							if (right_char == ',' || right_char == ' ' || right_char == ')' || right_char == '=' || right_char == '<' || right_char == '>' || right_char == '!')
 								value = value.Substring(0, num) + tn + FbExtension + value.Substring(num + tn.Length);
 							break;
 					}
@@ -178,7 +181,9 @@ namespace DravaTor
 		{
 			if (map == null)
 			{
-				map = new Hashtable();
+				// The map is filled under a local name and published when full, so another thread
+				// never reads it half filled.
+				Hashtable map = new Hashtable();
 				lock (map)
 				{
 					// lt
@@ -239,6 +244,7 @@ namespace DravaTor
 					map.Add('Ý', 'Y');
 					map.Add('Ž', 'Z');
 				}
+				DbName.map = map;
 			}
 
 			StringBuilder r = new StringBuilder();

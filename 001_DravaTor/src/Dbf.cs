@@ -122,94 +122,102 @@ namespace DravaTor
 			}
 		}
 		
+		// Each thread writes through its own stream, so two files can be written at once.
+		[ThreadStatic]
 		private static FileStream fs;
 		public static void Write(string path, DateTime date, DataView data, Column[] columns)
 		{
 			char zero = Convert.ToChar(0);
 			fs = File.Create(path);
-			WriteByte(3);
-			WriteDate(date);
-			WriteInt32(data.Count);
-			// Header length must match the formula Read uses to count columns.
-			WriteInt16(33 + columns.Length * 32);
-			int length = 0;
-			if(columns.Length != 0)
+			try
 			{
-				// The extra byte in the record length is the per-record deletion flag written as a
-				// space below.
-				length++;
-				foreach(Column column in columns)
-					length += column.Length;
-			}
+				WriteByte(3);
+				WriteDate(date);
+				WriteInt32(data.Count);
+				// Header length must match the formula Read uses to count columns.
+				WriteInt16(33 + columns.Length * 32);
+				int length = 0;
+				if(columns.Length != 0)
+				{
+					// The extra byte in the record length is the per-record deletion flag written as a
+					// space below.
+					length++;
+					foreach(Column column in columns)
+						length += column.Length;
+				}
 			
-			WriteInt16(length);
-			for(int i = 12; i <= 31; i++) WriteByte(0);
-			length = 1;
-			string name;
-			foreach(Column column in columns)
-			{
-				name = column.Name;
-				if(name.Length > 10) name = name.Substring(0, 10);
-				WriteString(name.PadRight(10, zero));
-				WriteByte(0);
-				WriteString(column.Type);
-				// Field offset inside the record, starting at 1 after the deletion flag.
 				WriteInt16(length);
-				WriteByte(0);
-				WriteByte(0);
-				WriteByte(column.Length);
-				WriteByte(column.DecimalCount);
-				for(int i = 18; i <= 31; i++) WriteByte(0);
-				length += column.Length;
-			}
-			
-			WriteByte(13);
-			string value;
-			int index, count, zeroCount;
-			foreach(DataRowView rowView in data)
-			{
-				WriteByte(32);
+				for(int i = 12; i <= 31; i++) WriteByte(0);
+				length = 1;
+				string name;
 				foreach(Column column in columns)
 				{
-					value = rowView[column.Identifier].ToString();
-					if(column.Type == "N" && value.Length != 0)
-					{
-						// Comma decimal separators are normalised, and digits are cut or
-						// zero-padded to DecimalCount without rounding: "3,14159" with two
-						// decimals becomes "3.14", "5" becomes "5.00".
-						value = value.Replace(',', '.');
-						index = value.IndexOf('.');
-						if(column.DecimalCount == 0)
-						{
-							if(index != -1) value = value.Substring(0, index);
-						}
-						else
-						{
-							if(index == -1)
-							{
-								value += ".0";
-								index = value.Length - 2;
-							}
-							
-							count = value.Length - index - 1;
-							if(count > column.DecimalCount)
-								value = value.Substring(0, index + 1 + column.DecimalCount);
-							else
-								for(zeroCount = count; zeroCount < column.DecimalCount; zeroCount++)
-									value += "0";
-						}
-					}
-						
-					// Values longer than the field are cut from the right, which can drop leading
-					// digits of a number.
-					if(value.Length > column.Length) value = value.Substring(0, column.Length);
-					if(column.Type == "N") WriteString(value.PadLeft(column.Length, ' '));
-					else WriteString(value.PadRight(column.Length, ' '));
+					name = column.Name;
+					if(name.Length > 10) name = name.Substring(0, 10);
+					WriteString(name.PadRight(10, zero));
+					WriteByte(0);
+					WriteString(column.Type);
+					// Field offset inside the record, starting at 1 after the deletion flag.
+					WriteInt16(length);
+					WriteByte(0);
+					WriteByte(0);
+					WriteByte(column.Length);
+					WriteByte(column.DecimalCount);
+					for(int i = 18; i <= 31; i++) WriteByte(0);
+					length += column.Length;
 				}
-			}
 			
-			WriteByte(26);
-			fs.Close();
+				WriteByte(13);
+				string value;
+				int index, count, zeroCount;
+				foreach(DataRowView rowView in data)
+				{
+					WriteByte(32);
+					foreach(Column column in columns)
+					{
+						value = rowView[column.Identifier].ToString();
+						if(column.Type == "N" && value.Length != 0)
+						{
+							// Comma decimal separators are normalised, and digits are cut or
+							// zero-padded to DecimalCount without rounding: "3,14159" with two
+							// decimals becomes "3.14", "5" becomes "5.00".
+							value = value.Replace(',', '.');
+							index = value.IndexOf('.');
+							if(column.DecimalCount == 0)
+							{
+								if(index != -1) value = value.Substring(0, index);
+							}
+							else
+							{
+								if(index == -1)
+								{
+									value += ".0";
+									index = value.Length - 2;
+								}
+							
+								count = value.Length - index - 1;
+								if(count > column.DecimalCount)
+									value = value.Substring(0, index + 1 + column.DecimalCount);
+								else
+									for(zeroCount = count; zeroCount < column.DecimalCount; zeroCount++)
+										value += "0";
+							}
+						}
+						
+						// Values longer than the field are cut from the right, which can drop leading
+						// digits of a number.
+						if(value.Length > column.Length) value = value.Substring(0, column.Length);
+						if(column.Type == "N") WriteString(value.PadLeft(column.Length, ' '));
+						else WriteString(value.PadRight(column.Length, ' '));
+					}
+				}
+			
+				WriteByte(26);
+			}
+			finally
+			{
+				fs.Close();
+			}
 			File.SetLastWriteTime(path, date);
 		}
 		

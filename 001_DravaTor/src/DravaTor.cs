@@ -875,20 +875,23 @@ namespace System {
 				int index;
 				int maxIndex=0;
 				StreamReader sr=new StreamReader(filename,System.Text.Encoding.UTF8);
-				while (sr.Peek()>=0) {
-					s=sr.ReadLine().Trim();
-					if ((pos=s.IndexOf("=\""))==-1) // neni to radek definujici polozku v Resources
-						continue;				// souboru (tzn.: c="Jedna")
-					// Each line reads index="text". The array is sized to the highest index plus
-					// one, and empty values leave null gaps, which read back as NOT_TRANSLATED.
-					index=Parser.ToInt32(s.Substring(0,pos));
-					if (index+1 > maxIndex)
-						maxIndex=index+1;
-					if ((pos2=s.LastIndexOf('\"')) == pos+1)
-						continue;
-					list.Add(new object[2] {index,s.Substring(pos+2,pos2-pos-2)});
+				try {
+					while (sr.Peek()>=0) {
+						s=sr.ReadLine().Trim();
+						if ((pos=s.IndexOf("=\""))==-1) // neni to radek definujici polozku v Resources
+							continue;				// souboru (tzn.: c="Jedna")
+						// Each line reads index="text". The array is sized to the highest index plus
+						// one, and empty values leave null gaps, which read back as NOT_TRANSLATED.
+						index=Parser.ToInt32(s.Substring(0,pos));
+						if (index+1 > maxIndex)
+							maxIndex=index+1;
+						if ((pos2=s.LastIndexOf('\"')) == pos+1)
+							continue;
+						list.Add(new object[2] {index,s.Substring(pos+2,pos2-pos-2)});
+					}
+				} finally {
+					sr.Close();
 				}
-				sr.Close();
 				string[] items=new string[maxIndex];
 				foreach (object[] o in list)
 					items[(int)o[0]]=o[1].ToString();

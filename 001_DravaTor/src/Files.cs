@@ -238,16 +238,15 @@ namespace DravaTor
 		public static double Size(string path)
 		{
 			// 0 is returned both for a missing file and for one that cannot be opened, for example
-			// when it is locked.
+			// when it is locked for reading.
 			double value = 0;
 			if (File.Exists(path))
 			{
 				FileStream fs = null;
 				try
 				{
-					// FileMode.Open with no FileAccess asks for read/write access, so a read-only
-					// file fails and reports 0.
-					fs = new FileStream(path, FileMode.Open);
+					// Read access with sharing, so a read-only file or one open elsewhere is measured.
+					fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 					value = fs.Length;
 				}
 				catch
@@ -392,7 +391,8 @@ namespace DravaTor
 					{
 						Directory.SetCreationTime(path, System.DateTime.Now);
 						Files.DeleteTempDirectory(path);
-						break;
+						// Leftovers that could not be removed keep the folder in use.
+						if (Directory.GetFileSystemEntries(path).Length == 0) break;
 					}
 					catch
 					{

@@ -320,22 +320,40 @@ namespace DravaTor
           new Regex("<script[^>]*>", RegexOptions.IgnoreCase), // start script
           new Regex("</script>", RegexOptions.IgnoreCase), // stop script
           new Regex("<iframe[^>]*>", RegexOptions.IgnoreCase), // start iframe
-          new Regex("</iframe>", RegexOptions.IgnoreCase) // stop iframe
+          new Regex("</iframe>", RegexOptions.IgnoreCase), // stop iframe
+          new Regex(ActiveTags, RegexOptions.IgnoreCase), // other active tags
+          new Regex(EventHandlers, RegexOptions.IgnoreCase), // onclick=... inside a tag
+          new Regex(ScriptUrls, RegexOptions.IgnoreCase) // javascript: or vbscript: inside a tag
         };
       }
       Regex[] rs = rUnsafeTags;
-      for (int j = 0; j < rs.Length; j++)
+      int length;
+      // A removal may join a tag that an earlier expression looks for, so all of them run again
+      // until nothing more is removed.
+      do
       {
-        r = rs[j];
-        i = 0;
-        // i stays 0, so every search runs again from the start. It stops when no match remains,
-        // which also catches tags that form after a removal.
-        while (i < value.Length && (m = r.Match(value, i)).Success)
+        length = value.Length;
+        for (int j = 0; j < rs.Length; j++)
         {
-          value = value.Substring(0, m.Index) + value.Substring(m.Index + m.Length);
+          r = rs[j];
+          i = 0;
+          // i stays 0, so every search runs again from the start. It stops when no match remains,
+          // which also catches tags that form after a removal.
+          while (i < value.Length && (m = r.Match(value, i)).Success)
+          {
+            value = value.Substring(0, m.Index) + value.Substring(m.Index + m.Length);
+          }
         }
       }
+      while (value.Length != length);
     }
+    // Active tags other than script and iframe, and what runs script from inside a tag: an event
+    // handler attribute, or a script URL as an attribute value. InsideTag looks back to the "<" of
+    // the tag, over quoted attribute values that may hold ">".
+    internal const string ActiveTags = "</?(object|embed|applet|frame|frameset|base|meta|link)\\b[^>]*>";
+    const string InsideTag = "(?<=<[a-z](\"[^\"]*\"|'[^']*'|[^'\">])*";
+    internal const string EventHandlers = "(?=on)" + InsideTag + ")\\bon\\w+\\s*=\\s*(\"[^\"]*\"|'[^']*'|[^\\s>]*)";
+    internal const string ScriptUrls = "(?=java|vb)" + InsideTag + "=\\s*[\"']?\\s*)(java|vb)script\\s*(:|&#0*58;?|&#x0*3a;?|&colon;)";
     /// <summary>
     /// HTML Attribut value
     /// </summary>
@@ -535,7 +553,7 @@ namespace DravaTor
       r.Clear();
       // An expiry date in the past and no-cache headers stop the response from being cached.
       r.AddHeader("Expires", "Mon, 26 Jul 1997 05:00:00 GMT");
-      r.AddHeader("Last-Modified", System.DateTime.Now.ToString("r"));
+      r.AddHeader("Last-Modified", System.DateTime.UtcNow.ToString("r"));
       r.AddHeader("Cache-Control", "no-cache, must-revalidate");
       r.AddHeader("Pragma", "no-cache");
       r.AddHeader("Content-Type", "text/plain; charset=utf-8");

@@ -56,8 +56,8 @@ namespace DravaTor
     public static string MaskHeight(string value)
     {
       // The replace is case-sensitive, and " height=" needs a leading space. Upper-case forms pass
-      // through.
-      return value.Replace(" height=", " xheight=").Replace("height:", "xheight:");
+      // through, and so do line-height, min-height and max-height.
+      return System.Text.RegularExpressions.Regex.Replace(value.Replace(" height=", " xheight="), "(?<![-\\w])height:", "xheight:");
     }
   }
 }

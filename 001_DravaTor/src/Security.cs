@@ -15,7 +15,10 @@ namespace DravaTor
 
 		public static string GetTempPassword (string random)
 		{
-			string s = Security.Encrypt ((random != null ? random : "") + DateTime.Now.ToString (), key_Password, IV);
+			// The text to encrypt comes from the cryptographic generator, not from the clock.
+			byte[] bytes = new byte[16];
+			new RNGCryptoServiceProvider ().GetBytes (bytes);
+			string s = Security.Encrypt ((random != null ? random : "") + Convert.ToBase64String (bytes), key_Password, IV);
 
 			string s2 = "";
 			for (int i = 0; i < s.Length; i++) {
@@ -53,10 +56,10 @@ namespace DravaTor
 
 		public static void EncryptFile (string path, byte[] key, byte[] IV)
 		{
+			FileStream inData = new FileStream (path, FileMode.Open, FileAccess.Read);
 			string tempPath = Path.GetTempFileName ();
 			byte[] bufferIn = new byte[4096];
 			ICryptoTransform encryptor = new DESCryptoServiceProvider ().CreateEncryptor (key, IV);
-			FileStream inData = new FileStream (path, FileMode.Open, FileAccess.Read);
 			FileStream outData = new FileStream (tempPath, FileMode.Create, FileAccess.Write);
 			Exception error = null;
 			CryptoStream cryptoStream = null;
@@ -113,10 +116,10 @@ namespace DravaTor
 
 		public static void DecryptFile (string path, byte[] key, byte[] IV)
 		{
+			FileStream inData = new FileStream (path, FileMode.Open, FileAccess.Read);
 			string tempPath = Path.GetTempFileName ();
 			byte[] buffer = new byte[4096];
 			ICryptoTransform decryptor = new DESCryptoServiceProvider ().CreateDecryptor (key, IV);
-			FileStream inData = new FileStream (path, FileMode.Open, FileAccess.Read);
 			FileStream outData = new FileStream (tempPath, FileMode.Create, FileAccess.Write);
 			Exception error = null;
 			CryptoStream cryptoStream = null;

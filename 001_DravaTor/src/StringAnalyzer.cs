@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.Text.RegularExpressions;
 
 namespace DravaTor
 {
@@ -207,13 +208,27 @@ namespace DravaTor
 								&& s.ToLower ().IndexOf ("alter") == -1
 								&& s.ToLower ().IndexOf ("drop") == -1
 							) {
+								// The record's values of #column# placeholders go to the query as
+								// parameters, not as text; one in quotes ('#column#') stands for the value.
+								DbCommand cmd = new DbCommand (conn);
+								int n = 0;
+								s = Regex.Replace (s, "'#(\\w+)(:value)?#'|#(\\w+)(:value)?#", delegate (Match m) {
+									string column = m.Groups [1].Success ? m.Groups [1].Value : m.Groups [3].Value;
+									if (data == null || data.Rows.Count == 0 || ! data.Columns.Contains (column))
+										return m.Value;
+									cmd.AddParameter ("@p" + n, data.Rows [0] [column]);
+									return "@p" + n++;
+								});
 								StringAnalyzer.Eval (ref s, data, user, conn);
 								try {
-									o = Data.ExecuteScalar (s, conn);
+									cmd.CommandText = s;
+									object scalar = cmd.ExecuteScalar ();
+									o = scalar == null ? "" : scalar.ToString ();
 								}
 								catch (Exception ex) {
 									o = ex.Message;
 								}
+								cmd.Dispose ();
 							}
 						}
 						break;

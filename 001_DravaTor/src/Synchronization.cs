@@ -190,7 +190,8 @@ namespace DravaTor
 					System.IO.File.Copy(sFileZip, rootPath + "Synchro\\" + ssynchro_id + ".zip", true);
 				}
 				catch(Exception err) {
-					// try rootpath
+					// try rootpath; the sync goes on when the copy there succeeds
+					bool copied = false;
 					try
 					{
 						string rootPath2 = Config.RootPath;
@@ -201,6 +202,7 @@ namespace DravaTor
 							if (!System.IO.Directory.Exists(rootPath2 += "Synchro\\"))
 								System.IO.Directory.CreateDirectory(rootPath2);
 							System.IO.File.Copy(sFileZip, rootPath2 + ssynchro_id + ".zip", true);
+							copied = true;
 						}
 					}
 					catch {}
@@ -213,7 +215,7 @@ namespace DravaTor
 					}
 					// Temp files are removed before rethrowing, but the ssynchronization row
 					// written by cmd stays unless the caller rolls back.
-					throw err;
+					if (!copied) throw err;
 				}
 
 				// Delete

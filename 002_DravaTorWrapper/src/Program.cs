@@ -22,11 +22,9 @@ namespace DravaTorWrapper
             int id;
             try
             {
-                // An id outside the int range raises OverflowException, which this catch does not
-                // handle.
                 id = int.Parse(args[1]);
             }
-            catch (FormatException)
+            catch (Exception e) when (e is FormatException || e is OverflowException)
             {
                 Console.Out.Write("Unable to parse id (second argument)");
                 return 0;

@@ -303,7 +303,21 @@ namespace DravaTor.Tests
 			Assert.True(DbColumn.Exists("ng_number", name, cmd));
 			Assert.False(DbColumn.Exists("ng_note", name + "_history", cmd));
 			// Firebird's reserved column names get "__" in commands.
-			Assert.Equal("SELECT type__, value__ FROM t WHERE type=@type__", new DbCommand("SELECT type, value FROM t WHERE type=@type", conn).CommandText);
+			Assert.Equal("SELECT type__, value__ FROM t WHERE type__=@type__", new DbCommand("SELECT type, value FROM t WHERE type=@type", conn).CommandText);
+
+			// A table of form 0 has no history table to resize.
+			string plain = Db.Unique("ng_f");
+			cmd.CommandText = "CREATE TABLE " + plain + " (id int NOT NULL PRIMARY KEY, ng_code varchar(20))";
+			cmd.ExecuteNonQuery();
+			new DataSaver(plain, 1, true, cmd, "ng_code", "abc").Execute();
+			id = new DataSaver("scolumns", 0, cmd, "form", 0, "dbname", "ng_code", "type", "TextBox", "validation", "String", "maxlength", 20).Execute();
+			length = 20;
+			ds = new MultipleDataSaver();
+			DbColumn.Resize(id, "ng_code", 0, plain, "TextBox", "String", false, null, ref length, 5, "{0} {1}", conn, ds);
+			ds.Execute(conn);
+			conn = Db.Open();
+			Assert.Equal(5, DbColumn.Length("ng_code", plain, DbType.String, conn));
+			Assert.Equal("abc", Data.ExecuteScalar("SELECT ng_code FROM " + plain, conn));
 			conn.Close();
 		}
 
@@ -316,28 +330,43 @@ namespace DravaTor.Tests
 			DravaTorUser user = new DravaTorUser(1, conn);
 			int form = new Random().Next(1000, 100000);
 			string parent = Db.Unique("ng_p"), child = Db.Unique("ng_c");
-			int[] parentColumns = CreateForm(conn, parent, form, "ng_total", "AutoSum", "", "ng_count", "AutoSum", "");
-			int[] childColumns = CreateForm(conn, child, form + 1, "ng_amount", "TextBox", "Double", "ng_state", "TextBox", "String");
+			int[] parentColumns = CreateForm(conn, parent, form, "ng_total", "AutoSum", "", "ng_count", "AutoSum", "", "ng_notred", "AutoSum", "", "ng_over3", "AutoSum", "");
+			int[] childColumns = CreateForm(conn, child, form + 1, "ng_amount", "TextBox", "Double", "ng_state", "TextBox", "String", "ng_tags", "MultiListBox", "");
 			// ng_total sums, ng_count counts the amounts of this record's children whose state is "done".
 			new DataSaver("scolumns", parentColumns[0], cmd, "def", childColumns[0], "texttype", 3, "rnd", 0, "readonly", "True").Execute();
-			new DataSaver("scolumns", parentColumns[1], cmd, "def", childColumns[0], "texttype", 2, "rnd", 0, "readonly", "True").Execute();
-			foreach (int column in parentColumns)
-				new DataSaver("scolumns_conditions", 0, cmd, "conditioncolumn", column, "columnid", childColumns[1], "operator", 1, "value", "done").Execute();
+			for (int i = 1; i < 4; i++)
+				new DataSaver("scolumns", parentColumns[i], cmd, "def", childColumns[0], "texttype", 2, "rnd", 0, "readonly", "True").Execute();
+			for (int i = 0; i < 2; i++)
+				new DataSaver("scolumns_conditions", 0, cmd, "conditioncolumn", parentColumns[i], "columnid", childColumns[1], "operator", 1, "value", "done").Execute();
+			// ng_notred counts the children whose tags lack "red"; ng_over3 has a complete condition on the tags column.
+			new DataSaver("scolumns_conditions", 0, cmd, "conditioncolumn", parentColumns[2], "columnid", childColumns[2], "operator", 2, "value", "red").Execute();
+			new DataSaver("scolumns_conditions", 0, cmd, "conditioncolumn", parentColumns[3], "columnid", childColumns[2], "operator", 1, "value", "OK\r\nng_amount > 3").Execute();
 
 			DataSaverSynchro order = new DataSaverSynchro(parent, 0, conn);
 			int id = order.Save(user, root);
-			foreach (object[] item in new object[][] { new object[] { 2.5, "done" }, new object[] { 4.0, "done" }, new object[] { 100.0, "open" } }) {
+			foreach (object[] item in new object[][] { new object[] { 2.5, "done", "red" }, new object[] { 4.0, "done", "blue" }, new object[] { 100.0, "won't do", "red; green" } }) {
 				DataSaverSynchro row = new DataSaverSynchro(child, 0, conn);
 				row.PForm = form;
 				row.PID = id;
 				row["ng_amount"] = item[0];
 				row["ng_state"] = item[1];
+				row["ng_tags"] = item[2];
 				row.Save(user, root);
 			}
 			Data.UpdateAutoSum(id, form, user, root, null, conn);
 			DataRow saved = Data.Get("SELECT * FROM " + parent + " WHERE id = " + id, conn).Rows[0];
 			Assert.Equal(6.5, saved["ng_total"]);
 			Assert.Equal(2.0, saved["ng_count"]);
+			Assert.Equal(1.0, saved["ng_notred"]);
+			Assert.Equal(2.0, saved["ng_over3"]);
+
+			// A record's value in sql() goes to the query as a parameter.
+			DataTable record = new DataTable();
+			record.Columns.Add("ng_state");
+			record.Rows.Add("won't do");
+			string count = "sql(\"SELECT COUNT(*) FROM " + child + " WHERE ng_state = '#ng_state#'\")";
+			StringAnalyzer.Eval(ref count, record, user, conn);
+			Assert.Equal("1", count);
 			conn.Close();
 		}
 

@@ -30,6 +30,10 @@ namespace DravaTor.Tests
 			Assert.NotEqual(0, id);
 			Customer.Logout();
 			Assert.Equal(0, Customer.ID);
+			string generatedLogin, generatedPassword;
+			Customer.Register("Cy", "Ng", "", out generatedLogin, out generatedPassword);
+			Assert.NotEqual(generatedLogin, generatedPassword);
+			Customer.Logout();
 
 			Assert.False(Customer.Login(login, "wrong"));
 			WebTests.Redirect(() => Customer.Login(login, "pw", true));
@@ -49,6 +53,9 @@ namespace DravaTor.Tests
 			conn.Open();
 			Assert.Equal(id, Data.ExecuteScalar2("SELECT pid FROM ng_aktivitawebu WHERE id = " + activity, conn));
 			conn.Close();
+			Customer.Logout();
+			Assert.Contains("ID", HttpContext.Current.Response.Cookies.AllKeys);
+			Assert.True(HttpContext.Current.Response.Cookies["ID"].Expires < DateTime.Now);
 		}
 
 		[Fact]
@@ -152,6 +159,10 @@ namespace DravaTor.Tests
 			Assert.EndsWith("[v]", sort);
 			Assert.StartsWith("<a href", sort);
 			Assert.Contains("<option value=\"5\" selected=\"selected\">", grid.PageSizeControl());
+
+			TestRequest.Start("Default.aspx", "List&name=O'Brien", "Gecko");
+			grid = new DataGrid(new DataView(table), "n", "^", "[^]", "v", "[v]", null);
+			Assert.DoesNotContain("=O&#39;Brien", grid.SortControls("n"));
 		}
 
 		[Fact]
@@ -200,7 +211,7 @@ namespace DravaTor.Tests
 				Assert.Equal(notice + "&cmd=_notify-validate", service.LastNotice);
 
 				service.Answer = "VERIFIED";
-				TestRequest.Start("Default.aspx", "", "Gecko", null, notice);
+				TestRequest.Start("Default.aspx", "mc_gross=0.01", "Gecko", null, notice);
 				PayPal.IPN ipn = PayPal.Eval(false, HttpContext.Current.Request);
 				Assert.True(ipn.IsVerified);
 				Assert.Equal(PayPal.PaymentStatus.Completed, ipn.PaymentStatus);
@@ -250,6 +261,20 @@ namespace DravaTor.Tests
 			box.RenderControl(new HtmlTextWriter(html));
 			Assert.Contains("id=\"body_tb\"", html.ToString());
 			Assert.Contains("body_lbl", html.ToString());
+			box.Text = "1 &lt; 2";
+			html = new StringWriter();
+			box.RenderControl(new HtmlTextWriter(html));
+			Assert.Contains("value=\"1 &amp;lt; 2\"", html.ToString());
+
+			// A directory posted back stays on this site.
+			foreach (string posted in new[] { "../", "http://example.com/" }) {
+				TestRequest.Start("Default.aspx", "", "Gecko", null, "body_dir=" + HttpUtility.UrlEncode(posted));
+				box = new DravaTor.Controls.RichTextBox { ID = "body" };
+				page = new System.Web.UI.Page();
+				page.Controls.Add(box);
+				page.ProcessRequest(HttpContext.Current);
+				Assert.Equal(posted == "../" ? posted : "../DravaTor/", box.RootDirectory);
+			}
 
 			StringBuilder files = new StringBuilder("3");
 			DravaTor.Controls.RichTextBox.GetFiles("<a href=\"Download.aspx?" + Security.Encrypt("12;a.txt", Security.key_File, Security.IV) + "\">a</a>", files);

@@ -116,6 +116,9 @@ namespace DravaTor.Tests
 			Assert.Equal("x", Html.GetAttribute("<a href=\"x\">", "href"));
 			Assert.Equal("<tr><td>#*#.#</td></tr>", HtmlTemplate.Tr("<table><tr><td>#*#.#</td></tr></table>"));
 			Assert.Equal("<td xheight=5 style=\"xheight:2px\">", HtmlTemplate.MaskHeight("<td height=5 style=\"height:2px\">"));
+			// Event handlers and script URLs inside a tag go, text outside tags stays.
+			Assert.Equal("<p title=\"a > b\" >on=1</p><a href=\"go()\">b</a>", Html.RemoveUnsafeTags("<p title=\"a > b\" onclick=\"show()\">on=1</p><a href=\"javascript:go()\">b</a>"));
+			Assert.Equal("<p >x</p>", new DravaTorUser().RemoveUnsafeTags("<p onclick=\"show()\">x</p>"));
 			string path = Path.GetTempFileName();
 			File.WriteAllText(path, "<p>a</p>\r\n\r\n<p>b</p>");
 			string template = HtmlTemplate.Read(path);
@@ -211,6 +214,7 @@ namespace DravaTor.Tests
 			Security.DecryptFile(file, "key", "iv");
 			Assert.Equal("file content", File.ReadAllText(file));
 			Assert.NotEqual("", Security.GetTempPassword("x"));
+			Assert.NotEqual(Security.GetTempPassword("x"), Security.GetTempPassword("x"));
 
 			string dir = MakeCertificates();
 			string signature = Security.CreateSignature("amount=100", dir + "/a.pfx", "secret");
@@ -232,6 +236,8 @@ namespace DravaTor.Tests
 			Assert.Equal(2, Files.Get(dir).Count);
 			Assert.Equal(dir + "a (2).txt", Files.UniquePath(dir + "a.txt"));
 			Assert.Equal("1 kB", Files.Size(1024));
+			using (new FileStream(dir + "a.txt", FileMode.Open, FileAccess.Read, FileShare.Read))
+				Assert.Equal(6, Files.Size(dir + "a.txt"));
 			string temp = Files.CreateTempDirectory();
 			Assert.True(Directory.Exists(temp));
 			Files.Delete(dir + "a.txt");
@@ -258,6 +264,17 @@ namespace DravaTor.Tests
 			Assert.Equal(12, data.Rows[0]["QTY"]);
 			Assert.Equal(3.5, data.Rows[0]["PRICE"]);
 			Assert.Equal("20310203", data.Rows[0]["DAY"]);
+
+			// Two files written at once each get their own rows.
+			for (int i = 0; i < 5000; i++) table.Rows.Add("row " + i, i, i / 4.0, "");
+			string first = Path.GetTempFileName(), second = Path.GetTempFileName();
+			System.Threading.Tasks.Parallel.Invoke(
+				() => Dbf.Write(first, new DateTime(2031, 1, 1), new DataView(table), columns),
+				() => Dbf.Write(second, new DateTime(2031, 1, 1), new DataView(table, "QTY < 100", "", DataViewRowState.CurrentRows), columns));
+			Dbf.Read(first, out data, out read);
+			Assert.Equal(5001, data.Rows.Count);
+			Dbf.Read(second, out data, out read);
+			Assert.Equal(101, data.Rows.Count);
 		}
 
 		[Fact]

@@ -107,9 +107,16 @@ namespace DravaTor.Tests
 		{
 			DbConnection conn;
 			Pages pages = Open("Team", out conn);
+			// A system page under Contact, saved with history so that Pages reads it, stays out of the menu.
+			DataSaverSynchro staff = new DataSaverSynchro("ng_webovastranka", 0, conn);
+			foreach (string[] field in new[] { new[] { "pid", "2" }, new[] { "ng_systemova", "x" }, new[] { "ng_aktivni", "x" }, new[] { "ng_jazyk", "en" }, new[] { "ng_webovastranka", "Staff" }, new[] { "ng_identifikator", "Staff" } })
+				staff[field[0]] = field[1];
+			int system = staff.Save(new DravaTorUser(1, conn), Config.Web_NgRootPath);
+			pages = new Pages("Team", conn);
 			Menu menu = new Menu(pages.Active, "ng_webovastranka", MenuStyle.Default);
 			menu.IdByLevel[0] = "menu";
 			string html = menu.Eval(pages);
+			new DataSaverSynchro("ng_webovastranka", system, conn).Delete(new DravaTorUser(1, conn), Config.Web_NgRootPath);
 			Assert.Equal("<ul id=\"menu\"><li><a href=\"Default.aspx\">Home</a></li><li class=\"active\"><a href=\"Default.aspx?Contact\">Contact</a><ul><li class=\"active\"><a href=\"Default.aspx?Team\">Team</a></li></ul></li></ul>", html);
 
 			Menu text = new Menu("* [[Contact Contact us]]\n** [[Team]]*\n* [[http://example.com Out]]", MenuStyle.Default);
@@ -181,6 +188,10 @@ namespace DravaTor.Tests
 			Redirect(Page.Application_Error);
 			Assert.Equal("/Default.aspx?Error", HttpContext.Current.Response.RedirectLocation);
 			Assert.Equal("boom", ((Exception)HttpContext.Current.Session["Error"]).Message);
+			HttpContext.Current = new HttpContext(new TestRequest("Default.aspx", "Nowhere", "Gecko", null, null, new StringWriter()));
+			HttpContext.Current.AddError(new InvalidOperationException("no page"));
+			Redirect(Page.Application_Error);
+			Assert.Equal("/Default.aspx?Error", HttpContext.Current.Response.RedirectLocation);
 
 			TestRequest.Start("Default.aspx", "Contact", "Gecko");
 			Redirect(Page.RedirectToHomePage);

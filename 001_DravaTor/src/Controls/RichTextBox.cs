@@ -40,8 +40,12 @@ namespace DravaTor.Controls
                     // The stored value is used only on the first request; on a postback the
                     // directory comes back from the hidden "_dir" field written by Render. A
                     // missing field makes ToString throw, and so does a control not yet on a page,
-                    // and both fall back to the default below.
-                    return (this.dir != null && !this.Page.IsPostBack ? this.dir : this.Page.Request.Form[base.ClientID + "_dir"].ToString());
+                    // and both fall back to the default below. So does a posted directory on
+                    // another site (a scheme, "//" or a backslash), because it prefixes script URLs.
+                    if (this.dir != null && !this.Page.IsPostBack) return this.dir;
+                    string posted = this.Page.Request.Form[base.ClientID + "_dir"].ToString();
+                    if (posted.IndexOf(':') != -1 || posted.StartsWith("//") || posted.IndexOf('\\') != -1) throw new ArgumentException(posted);
+                    return posted;
 
 				}
 				catch
@@ -698,7 +702,7 @@ namespace DravaTor.Controls
                 sb.Append("\" value=\"");
                 // The sanitised text is the initial value. The init script writes it into the
                 // iframe once.
-                sb.Append(text.Replace("\"", "&quot;"));
+                sb.Append(text.Replace("&", "&amp;").Replace("\"", "&quot;"));
                 sb.Append("\" onchange=\"if (el('");
                 sb.Append(base.ClientID);
                 sb.Append("_chb').checked) el('");

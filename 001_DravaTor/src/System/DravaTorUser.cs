@@ -748,7 +748,10 @@ namespace System
 			sb.Append(" .fdvc2 { BACKGROUND-COLOR: #f1f1f1 }");
 			sb.Append("</style>");  // end style
 			sb.Append("<table cellspacing=\"2\" cellpadding=\"4\" border=\"0\">");
-			if (title != null) sb.Append("<tr><td class=\"gr gt\" colspan=" + columnNames.Length + "><h3>" + title + "</h3></td></tr>");
+			// The title spans the columns that exist, as many as the headers below.
+			int existingColumns = 0;
+			foreach (bool exists in columnExists) if (exists) existingColumns++;
+			if (title != null) sb.Append("<tr><td class=\"gr gt\" colspan=" + existingColumns + "><h3>" + title + "</h3></td></tr>");
 			// Headers - begin
 			sb.Append("<tr>");
 			int visibleColumns = 0;
@@ -863,7 +866,10 @@ namespace System
 			sb.Append(" .fdvc2 { BACKGROUND-COLOR: #f1f1f1 }");
 			sb.Append("</style>");  // end style
 			sb.Append("<table cellspacing=\"2\" cellpadding=\"4\" border=\"0\">");
-			if (title != null) sb.Append("<tr><td class=\"gr gt\" colspan=" + columnNames.Length + "><h3>" + title + "</h3></td></tr>");
+			// The title spans the columns that exist, as many as the headers below.
+			int existingColumns = 0;
+			foreach (bool exists in columnExists) if (exists) existingColumns++;
+			if (title != null) sb.Append("<tr><td class=\"gr gt\" colspan=" + existingColumns + "><h3>" + title + "</h3></td></tr>");
 			// Headers - begin
 			sb.Append("<tr>");
 			int visibleColumns = 0;
@@ -1479,18 +1485,27 @@ namespace System
 					new Regex("</script>", RegexOptions.IgnoreCase),
 					new Regex("<iframe[^>]*>", RegexOptions.IgnoreCase),
 					new Regex("</iframe>", RegexOptions.IgnoreCase),
+					new Regex(Html.ActiveTags, RegexOptions.IgnoreCase),
+					new Regex(Html.EventHandlers, RegexOptions.IgnoreCase),
+					new Regex(Html.ScriptUrls, RegexOptions.IgnoreCase),
 				};
 			}
-			// Remove script tags
-			foreach (Regex rx in rUnsafeTags)
+			// Remove script tags, again while a removal joins a new one
+			int length;
+			do
 			{
-				for (int i=0; i<value.Length; )
+				length = value.Length;
+				foreach (Regex rx in rUnsafeTags)
 				{
-					Match m = rx.Match(value, i);
-					if (!m.Success) break;
-					value = value.Substring(0, m.Index) + value.Substring(m.Index + m.Length);
+					for (int i=0; i<value.Length; )
+					{
+						Match m = rx.Match(value, i);
+						if (!m.Success) break;
+						value = value.Substring(0, m.Index) + value.Substring(m.Index + m.Length);
+					}
 				}
 			}
+			while (value.Length != length);
 		}
 		
 		public void StartSynchro(string url)

@@ -64,6 +64,7 @@ namespace DravaTor.Web
 		internal void Login(int customer, DbConnection conn)
 		{
 			Customer = customer;
+			uptodate = false;
 			DataTable copy = items.Copy();
 			items = Data.Get("SELECT id, ng_produkt AS product, ng_mnozstvi AS count FROM ng_nakupnikosik" + dti + " WHERE pid = " + customer, conn);
 

@@ -177,7 +177,7 @@ namespace DravaTor.Web {
 		}
 
 		public static void Register(string name, string surname, string email, out string loginname, out string password) {
-			if (email.Length == 0) loginname = password = Security.GetTempPassword();
+			if (email.Length == 0) { loginname = Security.GetTempPassword(); password = Security.GetTempPassword(); }
 			else {
 				loginname = email;
 				password = Security.GetTempPassword();
@@ -192,7 +192,7 @@ namespace DravaTor.Web {
 				while (dr.Read()) loginnames.Add(dr[0].ToString().ToLower());
 				dr.Close();
 				if (loginnames.Count != 0) {
-					for (int i = 0; loginnames.Contains(loginname.ToLower()); i++) loginname = password = Security.GetTempPassword(i.ToString());
+					for (int i = 0; loginnames.Contains(loginname.ToLower()); i++) loginname = Security.GetTempPassword(i.ToString());
 				}
 				DataSaverSynchro ds = new DataSaverSynchro(Table, 0, conn);
 				if (ds.newdata.Columns.Contains("ng_jazyk")) ds.Add("ng_jazyk", System.Config.Web_Language);
@@ -266,6 +266,9 @@ namespace DravaTor.Web {
 			if (ID != 0) {
 				HttpContext.Current.Session["Customer"] = null;
 				Basket.Logout();
+				// The remember-me cookie goes too, or Load would log the customer in again.
+				HttpContext.Current.Response.Cookies["ID"].Value = "";
+				HttpContext.Current.Response.Cookies["ID"].Expires = DateTime.Now.AddDays(-1);
 			}
 		}
 		
@@ -345,19 +348,21 @@ namespace DravaTor.Web {
 			conn.Open();
 			bool tmp = (cmd == null);
 			if (tmp) cmd = new DbCommand(conn);
-			int formId = Data.FormId(Table, conn);
-			int id = Data.IdAfterSynchro(ID, formId, conn);
-			DataSaver ds = new DataSaver("ng_aktivitawebu" + System.Config.Web_DatabaseTableIndex, 0, cmd);
-			ds.Add("pid", id);
-			ds.Add("pform", formId);
-			ds.Add("ng_datum", DateTime.Now);
-			ds.Add("ng_typaktivity", type);
-			ds.Add("ng_popis", value);
-			int retval = ds.Execute();
-			if (tmp) cmd.Dispose();
-			conn.Close();
-			conn.Dispose();
-			return retval;
+			try {
+				int formId = Data.FormId(Table, conn);
+				int id = Data.IdAfterSynchro(ID, formId, conn);
+				DataSaver ds = new DataSaver("ng_aktivitawebu" + System.Config.Web_DatabaseTableIndex, 0, cmd);
+				ds.Add("pid", id);
+				ds.Add("pform", formId);
+				ds.Add("ng_datum", DateTime.Now);
+				ds.Add("ng_typaktivity", type);
+				ds.Add("ng_popis", value);
+				return ds.Execute();
+			} finally {
+				if (tmp) cmd.Dispose();
+				conn.Close();
+				conn.Dispose();
+			}
 		}
 
 		public static int SaveActivity(string type, string value) {

@@ -65,12 +65,22 @@ namespace DravaTor.Web {
 			return -1;
 		}
 
+		// The request's query string for a URL inside a single-quoted script string: its names and
+		// values are URL-encoded and escaped for the script, so a quote in them ends no string.
+		private NameValueCollection QueryString() {
+			NameValueCollection qs = new NameValueCollection();
+			foreach (string key in request.QueryString.AllKeys) qs.Add(key == null ? null : Client.Text(HttpUtility.UrlEncode(key)), Client.Text(HttpUtility.UrlEncode(request.QueryString[key])));
+			return qs;
+		}
+
 		public DataRowView this[int recordIndex] { get { return view[startIndex + recordIndex]; } }
 		public int Count { get { return count; } }
 
 		public string PageSizeControl() {
-			if (view.Count < pageSize) return null;
-			NameValueCollection qs = new NameValueCollection(request.QueryString);
+			// Hidden while the rows fit in one page of the chosen size and of the default 10, so a
+			// larger size can be chosen back.
+			if (view.Count < pageSize && view.Count < 10) return null;
+			NameValueCollection qs = QueryString();
 			qs.Set("pageSize" + extension, "' + this.options[this.selectedIndex].value + '");
 			qs.Set("sx", "' + scrollLeft2() + '");
 			qs.Set("sy", "' + scrollTop2() + '");
@@ -91,7 +101,7 @@ namespace DravaTor.Web {
 
 		public string SortControls(string columnName) {
 			int i = ColumnIndex(columnName);
-			NameValueCollection qs = new NameValueCollection(request.QueryString);
+			NameValueCollection qs = QueryString();
 			if (i != sortBy_Default) qs.Set("sortBy" + extension, i.ToString()); else qs.Remove("sortBy" + extension);
 			qs.Set("sx", "' + scrollLeft2() + '");
 			qs.Set("sy", "' + scrollTop2() + '");
@@ -122,7 +132,7 @@ namespace DravaTor.Web {
 
 		public string PageIndexControls(string symbolPrev, string itemTag, string itemSeparator, string symbolNext) {
 			if (view.Count < pageSize) return null;
-			NameValueCollection qs = new NameValueCollection(request.QueryString);
+			NameValueCollection qs = QueryString();
 			qs.Set("sx", "' + scrollLeft2() + '");
 			qs.Set("sy", "' + scrollTop2() + '");
 			StringBuilder sb = new StringBuilder();

@@ -230,26 +230,27 @@ namespace DravaTor.Web
 			strRequest += "&cmd=_notify-validate";
 			req.ContentLength = strRequest.Length;
 
-			StreamWriter streamOut = new StreamWriter(req.GetRequestStream(), Encoding.ASCII);
-			streamOut.Write(strRequest);
-			streamOut.Close();
+			using (StreamWriter streamOut = new StreamWriter(req.GetRequestStream(), Encoding.ASCII))
+				streamOut.Write(strRequest);
 
-			StreamReader streamIn = new StreamReader(req.GetResponse().GetResponseStream());
-			string strResponse = streamIn.ReadToEnd();
-			streamIn.Close();
+			string strResponse;
+			using (WebResponse response = req.GetResponse())
+			using (StreamReader streamIn = new StreamReader(response.GetResponseStream()))
+				strResponse = streamIn.ReadToEnd();
 	        
 			IPN ret = new IPN();
+			// Only the posted notice was verified, so its values are read from the form alone.
 			if (strResponse == "VERIFIED")
 			{
 				ret.isverified = true;
-				if (Enum.IsDefined(typeof(PaymentStatus), request["payment_status"])) ret.paymentstatus = (PaymentStatus) Enum.Parse(typeof(PaymentStatus), request["payment_status"], true);
-				ret.id = request["txn_id"];
-				ret.receiveremail = request["receiver_email"];
-				ret.payeremail = request["payer_email"];
-				ret.itemname = request["item_name"];
-				ret.itemnumber = request["item_number"];
-				ret.paymentamount = Parser.ToDouble(request["mc_gross"]);
-				ret.paymentcurrency = request["mc_currency"];
+				if (request.Form["payment_status"] != null && Enum.IsDefined(typeof(PaymentStatus), request.Form["payment_status"])) ret.paymentstatus = (PaymentStatus) Enum.Parse(typeof(PaymentStatus), request.Form["payment_status"], true);
+				ret.id = request.Form["txn_id"];
+				ret.receiveremail = request.Form["receiver_email"];
+				ret.payeremail = request.Form["payer_email"];
+				ret.itemname = request.Form["item_name"];
+				ret.itemnumber = request.Form["item_number"];
+				ret.paymentamount = Parser.ToDouble(request.Form["mc_gross"]);
+				ret.paymentcurrency = request.Form["mc_currency"];
 			}
 
 			return ret;

@@ -103,6 +103,8 @@ namespace DravaTor.Web
 
 						foreach (DataRow m2 in submenu)
 						{
+							if (m2["ng_systemova"].ToString() == "x") continue;
+
 							// ziskame nazov stranky
 							val = m2[dbname].ToString();
 							if (val.Length == 0) val = Pages.Name(m2);

@@ -175,7 +175,7 @@ namespace DravaTor.Web
 					{
 						// The list that opens first is the one split out, ul when both appear and
 						// ul comes before ol.
-						if (b == -1 || b > a)
+						if (a != -1 && (b == -1 || b > a))
 						{
 							if (s.LastIndexOf("</ul>") != -1)
 							{
@@ -220,9 +220,13 @@ namespace DravaTor.Web
 			if (HttpContext.Current != null && Config.PageIdentifier.ToLower() != "error")
 			{
 				// The exception and URL are kept in session so the error page can show them after
-				// the redirect.
-				HttpContext.Current.Session["Error"] = HttpContext.Current.Server.GetLastError().GetBaseException();
-				HttpContext.Current.Session["ErrorPage"] = HttpContext.Current.Request.Url.ToString();
+				// the redirect. An error before session state is acquired, such as a request for a
+				// missing page, has no session and keeps nothing.
+				if (HttpContext.Current.Session != null)
+				{
+					HttpContext.Current.Session["Error"] = HttpContext.Current.Server.GetLastError().GetBaseException();
+					HttpContext.Current.Session["ErrorPage"] = HttpContext.Current.Request.Url.ToString();
+				}
 				HttpContext.Current.Server.ClearError();
 				HttpContext.Current.Response.Redirect("Default.aspx?Error");
 			}
@@ -586,7 +590,7 @@ namespace DravaTor.Web
 							output.Write("<body");
 							output.Write(s.Substring(5));
 						}
-						else if (s.StartsWith("<A"))
+						else if (s.StartsWith("<A ") || s == "<A>")
 						{
 							output.Write("<a");
 							output.Write(s.Substring(2));
@@ -855,7 +859,7 @@ namespace DravaTor.Web
 				c = value2[i];
 				if (Char.IsLetterOrDigit(c))
 				{
-					if (insertDash)
+					if (insertDash && sb.Length != 0)
 						sb.Append("-");
 					insertDash = false;
 					sb.Append(c);
