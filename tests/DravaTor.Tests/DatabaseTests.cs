@@ -184,6 +184,25 @@ namespace DravaTor.Tests
 			first.Unlock();
 			second.WaitForReady(1);
 			second.Unlock();
+
+			// Of three users who open the free form at once, one takes the lock.
+			for (int round = 0; round < 10; round++) {
+				first.Unlock();
+				int taken = 0;
+				System.Threading.Barrier start = new System.Threading.Barrier(3);
+				System.Threading.Thread[] users = new System.Threading.Thread[3];
+				for (int i = 0; i < users.Length; i++) {
+					DbConnection own = Db.Open();
+					DbLock mine = new DbLock(form, user, own);
+					(users[i] = new System.Threading.Thread(() => {
+						start.SignalAndWait();
+						if (!mine.IsLocked()) System.Threading.Interlocked.Increment(ref taken);
+						own.Close();
+					})).Start();
+				}
+				foreach (System.Threading.Thread thread in users) thread.Join();
+				Assert.Equal(1, taken);
+			}
 			conn.Close();
 		}
 
