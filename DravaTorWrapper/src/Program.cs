@@ -35,15 +35,14 @@ namespace DravaTorWrapper
                 Console.Out.Write("In use just for testing Todo and testing Bug.");
                 return 0;
             }
-            // With an even count of trailing arguments, the integer division drops the last key
+            // With an odd count of trailing arguments, the integer division drops the last key
             // that has no value, so 5 trailing args give 2 pairs.
-            int remaining_args = (args.Length - 3) / 2;
-            int capacity = remaining_args + 1; //+1 for modified_by
-            List<KeyValuePair<string,string>> list = new List<KeyValuePair<string,string>>(capacity);
+            int pair_count = (args.Length - 3) / 2;
+            List<KeyValuePair<string,string>> list = new List<KeyValuePair<string,string>>(pair_count + 1); //+1 for modified_by
             // This entry comes first, so a later pair with the same key is added to the saver
             // after it.
             list.Add(new KeyValuePair<string, string>("ng_modifiedby", modified_by));
-            for (int j = 0; j < remaining_args; j++)
+            for (int j = 0; j < pair_count; j++)
             {
                 //args[0]=table args[1]=id args[2]=modified_by
                 list.Add(new KeyValuePair<string,string>(args[3+2*j], args[3+2*j+1]));
@@ -67,7 +66,7 @@ namespace DravaTorWrapper
                 saver.UpdateHistory = true;
                 foreach (KeyValuePair<string,string> kvp in list)
                 {
-                    saver.Add(kvp.Key, (object)kvp.Value);
+                    saver.Add(kvp.Key, kvp.Value);
                 }
                 saver.Save(cmd);
             }
