@@ -247,7 +247,7 @@ namespace DravaTor {
 
 		/// <summary>
 		/// Same parsing rules as Init, but only reads the driver; anything other than "firebird"
-		/// yields Sql.
+		/// yields SqlServer.
 		/// </summary>
 		public static DbDriver GetDriver(string connectionString) {
 			int i;
@@ -493,10 +493,10 @@ namespace DravaTor {
 			// logId is set only for the Form and ViewPage pages, from their query string, and only
 			// when logging is configured.
 			if(page != null && logPath != null) {
-				string btag = page.GetType().Name;
-				if(btag.EndsWith("_aspx")) {
-					btag = btag.Substring(0, btag.Length-5);
-					switch(btag) {
+				string pageName = page.GetType().Name;
+				if(pageName.EndsWith("_aspx")) {
+					pageName = pageName.Substring(0, pageName.Length-5);
+					switch(pageName) {
 						case "Form": logId = "ID "+Parser.ToString(page.Request.QueryString["form"]); break;
 						case "ViewPage": logId = "ID "+Parser.ToString(page.Request.QueryString["viewpage"]); break;
 					}
@@ -663,19 +663,19 @@ namespace DravaTor {
 						if(!Directory.Exists(path)) Directory.CreateDirectory(path);
 						path = path+DateTime.Now.ToString("yyyy-MM-dd")+@"\";
 						if(!Directory.Exists(path)) Directory.CreateDirectory(path);
-						string btag = page.GetType().Name;
+						string pageName = page.GetType().Name;
 						// Page class names ending in "_aspx" lose that suffix, so the file is
 						// named after the page.
-						if(btag.EndsWith("_aspx")) btag = btag.Substring(0, btag.Length-5);
+						if(pageName.EndsWith("_aspx")) pageName = pageName.Substring(0, pageName.Length-5);
 						Files.WriteLine(
-							path+btag+".log",
-							DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+(logId != null ? " | "+logId.ToString().PadLeft(8, ' ') : "")+
+							path+pageName+".log",
+							DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+(logId != null ? " | "+logId.PadLeft(8, ' ') : "")+
 								" | "+(((int)timeSpan.TotalSeconds).ToString()+user.Culture.NumberFormat.NumberDecimalSeparator[0].ToString()+timeSpan.Milliseconds.ToString().PadLeft(3, '0')).PadLeft(10, ' ')+
 							    " | "+(numberOfRowsAffected == -1 ? "        " : numberOfRowsAffected.ToString().PadLeft(8, ' '))+
 							    " | "+value
 						);
 						Files.WriteLine(
-							path+btag+".csv",
+							path+pageName+".csv",
 							""+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+(logId != null ? ";"+logId : "")+
 						    ";"+((int)timeSpan.TotalSeconds).ToString()+","+timeSpan.Milliseconds.ToString().PadLeft(3, '0')+
 							";"+(numberOfRowsAffected == -1 ? "" : numberOfRowsAffected.ToString())+
@@ -746,8 +746,8 @@ namespace DravaTor {
 						if(!Directory.Exists(path)) Directory.CreateDirectory(path);
 						path = path+DateTime.Now.ToString("yyyy-MM-dd")+@"\";
 						if(!Directory.Exists(path)) Directory.CreateDirectory(path);
-						string btag = page.GetType().Name;
-						if(btag.EndsWith("_aspx")) btag = btag.Substring(0, btag.Length-5);
+						string pageName = page.GetType().Name;
+						if(pageName.EndsWith("_aspx")) pageName = pageName.Substring(0, pageName.Length-5);
 						StringBuilder sb = new StringBuilder();
 						for(int i = 0; i < args.Length; i++) {
 							sb.Append(", ");
@@ -756,13 +756,13 @@ namespace DravaTor {
 						TimeSpan timeSpan = DateTime.Now-t0;
 						logIndex ++;
 						Files.WriteLine(
-							path+btag+".log",
-							DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+(logId != null ? " | "+logId.ToString().PadLeft(8, ' ') : "")+
+							path+pageName+".log",
+							DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+(logId != null ? " | "+logId.PadLeft(8, ' ') : "")+
 							    " | "+(((int)timeSpan.TotalSeconds).ToString()+user.Culture.NumberFormat.NumberDecimalSeparator[0].ToString()+timeSpan.Milliseconds.ToString().PadLeft(3, '0')).PadLeft(10, ' ')+
 							    " |          | "+logIndex+sb.ToString()
 						);
 						Files.WriteLine(
-							path+btag+".csv",
+							path+pageName+".csv",
 							""+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+(logId != null ? ";"+logId : "")+
 						    ";"+((int)timeSpan.TotalSeconds).ToString()+","+timeSpan.Milliseconds.ToString().PadLeft(3, '0')+
 							";;"+logIndex+sb.ToString()

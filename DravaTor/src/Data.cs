@@ -421,20 +421,20 @@ namespace DravaTor
 		public static int ExecuteScalar2(string query, DbConnection conn)
 		{
 			DbCommand cmd = new DbCommand(query, conn);
-			int num = cmd.ExecuteScalar2();
+			int result = cmd.ExecuteScalar2();
 			cmd.Dispose();
 
-			return num;
+			return result;
 		}
 
 		public static int ExecuteScalar2_Infinite(string query, DbConnection conn)
 		{
 			DbCommand cmd = new DbCommand(query, conn);
 			cmd.CommandTimeout = 0;
-			int num = cmd.ExecuteScalar2();
+			int result = cmd.ExecuteScalar2();
 			cmd.Dispose();
 
-			return num;
+			return result;
 		}
 
 		#endregion

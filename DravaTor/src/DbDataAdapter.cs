@@ -93,12 +93,12 @@ namespace DravaTor
             {
                 case DbDriver.Firebird:
                 {
-                    int num = this.da3.Fill(dataSet);
+                    int rows = this.da3.Fill(dataSet);
                     foreach (DataTable table in dataSet.Tables)
                     {
                         FbDataTable(table);
                     }
-                    return num;
+                    return rows;
                 }
             }
             // Any driver other than Firebird falls through to the SQL Server adapter.
@@ -111,9 +111,9 @@ namespace DravaTor
             {
                 case DbDriver.Firebird:
                 {
-                    int num = this.da3.Fill(dataTable);
+                    int rows = this.da3.Fill(dataTable);
                     FbDataTable(dataTable);
-                    return num;
+                    return rows;
                 }
             }
             return this.da.Fill(dataTable);
@@ -125,12 +125,12 @@ namespace DravaTor
             {
                 case DbDriver.Firebird:
                 {
-                    int num = this.da3.Fill(dataSet, srcTable);
+                    int rows = this.da3.Fill(dataSet, srcTable);
                     foreach (DataTable table in dataSet.Tables)
                     {
                         FbDataTable(table);
                     }
-                    return num;
+                    return rows;
                 }
             }
             return this.da.Fill(dataSet, srcTable);
@@ -142,12 +142,12 @@ namespace DravaTor
             {
                 case DbDriver.Firebird:
                 {
-                    int num = this.da3.Fill(dataSet, startRecord, maxRecords, srcTable);
+                    int rows = this.da3.Fill(dataSet, startRecord, maxRecords, srcTable);
                     foreach (DataTable table in dataSet.Tables)
                     {
                         FbDataTable(table);
                     }
-                    return num;
+                    return rows;
                 }
             }
             return this.da.Fill(dataSet, startRecord, maxRecords, srcTable);

@@ -25,8 +25,7 @@ namespace DravaTor
             // The reader opens in the constructor, so the command must already have its text,
             // connection and transaction set.
             this.t0 = DateTime.Now;
-            DbDriver driver = cmd.Driver;
-            if (driver != DbDriver.Firebird)
+            if (cmd.Driver != DbDriver.Firebird)
             {
                 this.dr = cmd.SqlCommand.ExecuteReader();
             }
@@ -42,8 +41,7 @@ namespace DravaTor
         /// </summary>
         public void Close()
         {
-            DbDriver driver = this.cmd.Driver;
-            if (driver != DbDriver.Firebird)
+            if (this.cmd.Driver != DbDriver.Firebird)
             {
                 this.dr.Close();
             }
@@ -61,8 +59,7 @@ namespace DravaTor
 
         public long GetBytes(int i, long dataIndex, byte[] buffer, int bufferIndex, int length)
         {
-            DbDriver driver = this.cmd.Driver;
-            if (driver != DbDriver.Firebird)
+            if (this.cmd.Driver != DbDriver.Firebird)
             {
                 return this.dr.GetBytes(i, dataIndex, buffer, bufferIndex, length);
             }
@@ -71,8 +68,7 @@ namespace DravaTor
 
         public int GetValues(object[] values)
         {
-            DbDriver driver = this.cmd.Driver;
-            if (driver != DbDriver.Firebird)
+            if (this.cmd.Driver != DbDriver.Firebird)
             {
                 return this.dr.GetValues(values);
             }
@@ -84,30 +80,28 @@ namespace DravaTor
         /// </summary>
         public bool Read()
         {
-            DbDriver driver = this.cmd.Driver;
-            if (driver != DbDriver.Firebird)
+            if (this.cmd.Driver != DbDriver.Firebird)
             {
-                bool flag = this.dr.Read();
-                if (flag)
+                bool read = this.dr.Read();
+                if (read)
                 {
                     this.n++;
                 }
-                return flag;
+                return read;
             }
-            bool flag2 = this.dr3.Read();
-            if (flag2)
+            bool read3 = this.dr3.Read();
+            if (read3)
             {
                 this.n++;
             }
-            return flag2;
+            return read3;
         }
 
         public int FieldCount
         {
             get
             {
-                DbDriver driver = this.cmd.Driver;
-                if (driver != DbDriver.Firebird)
+                if (this.cmd.Driver != DbDriver.Firebird)
                 {
                     return this.dr.FieldCount;
                 }
@@ -119,8 +113,7 @@ namespace DravaTor
         {
             get
             {
-                DbDriver driver = this.cmd.Driver;
-                if (driver != DbDriver.Firebird)
+                if (this.cmd.Driver != DbDriver.Firebird)
                 {
                     return this.dr[i];
                 }
@@ -144,8 +137,7 @@ namespace DravaTor
         {
             get
             {
-                DbDriver driver = this.cmd.Driver;
-                if (driver != DbDriver.Firebird)
+                if (this.cmd.Driver != DbDriver.Firebird)
                 {
                     return this.dr[name];
                 }
@@ -157,8 +149,7 @@ namespace DravaTor
 
         public string GetName(int i)
         {
-            DbDriver driver = this.cmd.Driver;
-            if (driver != DbDriver.Firebird)
+            if (this.cmd.Driver != DbDriver.Firebird)
             {
                 return this.dr.GetName(i);
             }
@@ -173,8 +164,7 @@ namespace DravaTor
 
         public Type GetFieldType(int i)
         {
-            DbDriver driver = this.cmd.Driver;
-            if (driver != DbDriver.Firebird)
+            if (this.cmd.Driver != DbDriver.Firebird)
             {
                 return this.dr.GetFieldType(i);
             }

@@ -264,11 +264,11 @@ namespace DravaTor
         {
             name = DbName.Truncate_Form(isdbname ? name : DbName.Create(name, true), cmd.Driver);
             string uniqueName = name;
-            int num = 0;
+            int suffix = 0;
             while (Exists(uniqueName, cmd))
             {
-                uniqueName = name + num;
-                num++;
+                uniqueName = name + suffix;
+                suffix++;
             }
             return uniqueName;
         }
@@ -278,19 +278,19 @@ namespace DravaTor
         /// </summary>
         public static int MaxGen(DataTable data)
         {
-            int num = 0;
+            int max = 0;
             if (data != null)
             {
                 foreach (DataRow row in data.Rows)
                 {
-                    int num2 = (int) row["id"];
-                    if (num2 > num)
+                    int id = (int) row["id"];
+                    if (id > max)
                     {
-                        num = num2;
+                        max = id;
                     }
                 }
             }
-            return num;
+            return max;
         }
 
         /// <summary>

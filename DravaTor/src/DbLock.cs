@@ -24,7 +24,7 @@ namespace DravaTor
 
         public bool IsLocked()
         {
-            bool flag = false;
+            bool locked = false;
             this.Date = DateTime.MinValue;
             this.LoginName = "";
             DbCommand cmd = new DbCommand(this.conn);
@@ -41,7 +41,7 @@ namespace DravaTor
                 if (reader.Read())
                 {
                     this.id = (int) reader["id"];
-                    flag = Parser.ToBool(reader["lock"]);
+                    locked = Parser.ToBool(reader["lock"]);
                     if (reader["date"] != DBNull.Value)
                     {
                         this.Date = (DateTime) reader["date"];
@@ -50,7 +50,7 @@ namespace DravaTor
                 }
                 reader.Close();
                 // When the lock is free, it is taken for this user, creating the row on first use.
-                if (!flag)
+                if (!locked)
                 {
                     DataSaver saver = new DataSaver("stables_lock", this.id, cmd);
                     if (this.id == 0)
@@ -67,10 +67,10 @@ namespace DravaTor
             catch
             {
                 cmd.Transaction.Rollback();
-                flag = true;
+                locked = true;
             }
             cmd.Dispose();
-            return flag;
+            return locked;
         }
 
         /// <summary>
@@ -89,19 +89,19 @@ namespace DravaTor
         /// </summary>
         public void WaitForReady(int throwExceptionAfterNumberOfSeconds)
         {
-            int num = 0;
-            int num2 = throwExceptionAfterNumberOfSeconds * 10;
+            int polls = 0;
+            int maxPolls = throwExceptionAfterNumberOfSeconds * 10;
             while (this.IsLocked())
             {
-                // A value of 0 or less never reaches num2 after the first wait, so the loop waits
+                // A value of 0 or less never reaches maxPolls after the first wait, so the loop waits
                 // with no limit.
-                if (num == num2)
+                if (polls == maxPolls)
                 {
                     this.user.InitDictionary();
                     throw new Exception(string.Format(this.user.dictionary["DbLock"], this.user.FormatDateTime(this.Date, this.Date.Date != DateTime.Today, true, true, true), "<b>" + this.LoginName + "</b>"));
                 }
                 Thread.Sleep(100);
-                num++;
+                polls++;
             }
         }
     }

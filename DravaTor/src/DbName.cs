@@ -106,14 +106,14 @@ namespace DravaTor
 			// WHERE type=@type" becomes "SELECT type__, value__ FROM t WHERE type__=@type__".
 			foreach (string tn in FbSystemColumnsA1)
 			{
-				int num = 0;
+				int pos = 0;
 				char left_char;
 				char right_char;
 				// Matching is case-sensitive, so only lowercase words are renamed.
-				while (num < value.Length && (num = value.IndexOf(tn, num)) != -1)
+				while (pos < value.Length && (pos = value.IndexOf(tn, pos)) != -1)
 				{
-					left_char = num > 0 ? value[num - 1] : ' ';
-					right_char = (num + tn.Length < value.Length) ? value[num + tn.Length] : ' ';
+					left_char = pos > 0 ? value[pos - 1] : ' ';
+					right_char = (pos + tn.Length < value.Length) ? value[pos + tn.Length] : ' ';
 
 					switch (left_char)
 					{
@@ -126,14 +126,14 @@ namespace DravaTor
 						case '<':
 						case '>':
 							if (right_char == ',' || right_char == ' ' || right_char == ')' || right_char == '=' || right_char == '<' || right_char == '>' || right_char == '!')
-								value = value.Substring(0, num) + tn + FbExtension + value.Substring(num + tn.Length);
+								value = value.Substring(0, pos) + tn + FbExtension + value.Substring(pos + tn.Length);
 							break;
 					}
 
 					// Searching resumes one character after the match. A renamed word is now
 					// followed by '_', which is not an accepted right neighbour, so the same
 					// occurrence is never extended twice.
-					num++;
+					pos++;
 				}
 			}
 
