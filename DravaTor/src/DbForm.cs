@@ -107,10 +107,10 @@ namespace DravaTor
                 case DbDriver.Firebird:
                     ds.Add("CREATE GENERATOR " + this.Name + "_GEN");
                     ds.Add("SET GENERATOR " + this.Name + "_GEN TO " + maxgen);
-                    ds.Add(string.Concat(new object[] { "CREATE TABLE ", this.Name, " (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL", builder.ToString(), ")" }));
+                    ds.Add("CREATE TABLE " + this.Name + " (id int NOT NULL PRIMARY KEY, system varchar(10) DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid int DEFAULT NULL, id2 int DEFAULT NULL, pid2 int DEFAULT NULL" + builder.ToString() + ")");
                     ds.Add("CREATE GENERATOR " + this.Name + "_history_GEN");
                     ds.Add("SET GENERATOR " + this.Name + "_history_GEN TO " + maxgen2);
-                    ds.Add(string.Concat(new object[] { "CREATE TABLE ", this.Name, "_history (id int NOT NULL PRIMARY KEY, date timestamp, ", DbColumn.Definition("userid", "varchar(50)", "", this.conn), ", changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL", builder.ToString(), ")" }));
+                    ds.Add("CREATE TABLE " + this.Name + "_history (id int NOT NULL PRIMARY KEY, date timestamp, " + DbColumn.Definition("userid", "varchar(50)", "", this.conn) + ", changedid int DEFAULT NULL, pform int DEFAULT NULL, pid int DEFAULT NULL, userid2 int DEFAULT NULL, created varchar(1) DEFAULT NULL, deleted varchar(1) DEFAULT NULL" + builder.ToString() + ")");
                     CreateIndex_PID(this.Id, this.Name, this.IndexPID, this.conn.Driver, ds);
                     // Firebird index names are qualified by form id ("H" + Id) because index names
                     // are shared across the whole database.
@@ -118,8 +118,8 @@ namespace DravaTor
                     break;
 
                 default:
-                    ds.Add(string.Concat(new object[] { "CREATE TABLE ", this.Name, " (id int NOT NULL IDENTITY (1, 1) PRIMARY KEY NONCLUSTERED, system varchar(10) NULL, pform int NULL, pid int NULL, userid int NULL, id2 int NULL, pid2 int NULL", builder.ToString(), ") ON [PRIMARY]" }));
-                    ds.Add(string.Concat(new object[] { "CREATE TABLE ", this.Name, "_history (id int NOT NULL IDENTITY (1, 1) PRIMARY KEY NONCLUSTERED, date datetime, userid nvarchar(50) NULL, changedid int NULL, pform int NULL, pid int NULL, userid2 int NULL, created varchar(1) NULL, deleted varchar(1) NULL", builder.ToString(), ") ON [PRIMARY]" }));
+                    ds.Add("CREATE TABLE " + this.Name + " (id int NOT NULL IDENTITY (1, 1) PRIMARY KEY NONCLUSTERED, system varchar(10) NULL, pform int NULL, pid int NULL, userid int NULL, id2 int NULL, pid2 int NULL" + builder.ToString() + ") ON [PRIMARY]");
+                    ds.Add("CREATE TABLE " + this.Name + "_history (id int NOT NULL IDENTITY (1, 1) PRIMARY KEY NONCLUSTERED, date datetime, userid nvarchar(50) NULL, changedid int NULL, pform int NULL, pid int NULL, userid2 int NULL, created varchar(1) NULL, deleted varchar(1) NULL" + builder.ToString() + ") ON [PRIMARY]");
                     CreateIndex_PID(this.Id, this.Name, this.IndexPID, this.conn.Driver, ds);
                     ds.Add("CREATE INDEX changedid ON " + this.Name + "_history (changedid)");
                     break;
@@ -306,14 +306,14 @@ namespace DravaTor
                 {
                     case DbDriver.Firebird:
                     {
-                        ArrayList ids = new ArrayList();
+                        ArrayList columns = new ArrayList();
                         DataTable table = Data.Get("SELECT * FROM " + dbname + " ORDER BY id", conn);
                         DataTable table2 = Data.Get("SELECT * FROM " + dbname + "_history ORDER BY id", conn);
                         DataTable table3 = Data.Get("SELECT scolumns.id AS id, scolumns.dbname AS dbname, scolumns.type AS type, scolumns.validation AS validation, scolumns.maxlength AS maxlength, scolumns.indexcolumn AS indexcolumn, scolumns.indexcolumns AS indexcolumns, stables.dbname AS formdbname FROM scolumns INNER JOIN stables ON scolumns.form = stables.id WHERE scolumns.form = " + id, conn);
                         foreach (DataRow row in table3.Rows)
                         {
-                            string str = DbType.Get(row["type"].ToString(), row["validation"].ToString(), Parser.ToInt32(row["maxlength"]), conn.Driver);
-                            if (str.Length != 0)
+                            string dbtype = DbType.Get(row["type"].ToString(), row["validation"].ToString(), Parser.ToInt32(row["maxlength"]), conn.Driver);
+                            if (dbtype.Length != 0)
                             {
                                 bool indexColumn = Parser.ToBool(row["indexcolumn"]);
                                 if (indexColumn)
@@ -322,13 +322,13 @@ namespace DravaTor
                                     // the tables are dropped.
                                     DbColumn.DeleteIndex((int) row["id"], row["dbname"].ToString(), id, row["formdbname"].ToString(), conn.Driver, ds);
                                 }
-                                ids.Add(new DbColumn((int) row["id"], row["dbname"].ToString(), str, indexColumn, row["indexcolumns"].ToString(), null, conn));
+                                columns.Add(new DbColumn((int) row["id"], row["dbname"].ToString(), dbtype, indexColumn, row["indexcolumns"].ToString(), null, conn));
                             }
                         }
                         Delete(id, dbname, indexpid, true, conn.Driver, ds);
                         // Generators start at the highest existing ids so later inserts do not
                         // collide with the copied rows.
-                        new DbForm(id, dbname2, ids, indexpid, conn).Create(MaxGen(table), MaxGen(table2)).CopyTo(ds);
+                        new DbForm(id, dbname2, columns, indexpid, conn).Create(MaxGen(table), MaxGen(table2)).CopyTo(ds);
                         // Commits the DDL before the inserts run against the new tables.
                         ds.Add(new DbCommit());
                         foreach (DataRow row2 in table.Rows)

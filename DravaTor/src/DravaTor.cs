@@ -439,7 +439,7 @@ namespace System {
 		{
 			decimal f=Convert.ToDecimal(Math.Pow(10,decimals));
 			int s=Math.Sign(d);
-			return decimal.Truncate(d*f+(decimal)0.5*(decimal)s)/f;
+			return decimal.Truncate(d*f+(decimal)0.5*s)/f;
 		}
 		public static double Round(double value)
 		{

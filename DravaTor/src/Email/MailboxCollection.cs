@@ -158,7 +158,7 @@ namespace DravaTor.Email {
                 }
                 // Each entry is printed through its own ToString. A null entry contributes no
                 // text, though its ", " separator is still written.
-                value.Append((Mailbox)List[i]);
+                value.Append(List[i]);
             }
             return value.ToString();
         }
