@@ -186,15 +186,13 @@ namespace DravaTor
 		{
 			try {
 				Org.Mentalis.Security.Certificates.Certificate cert = Org.Mentalis.Security.Certificates.Certificate.CreateFromCerFile (publicCertificateFile);
-				RSACryptoServiceProvider RSAalg = new RSACryptoServiceProvider ();
-				RSAalg = (RSACryptoServiceProvider)cert.PublicKey;
-				byte[] plainText = new byte[message.Length];
-				plainText = System.Text.Encoding.GetEncoding (1250).GetBytes (message);
-				var SHhash = new SHA1CryptoServiceProvider ();
-				byte[] SignedHashValue = SHhash.ComputeHash (plainText);
-				RSAPKCS1SignatureDeformatter RSADeformatter = new RSAPKCS1SignatureDeformatter (RSAalg);
-				RSADeformatter.SetHashAlgorithm ("SHA1");
-				return RSADeformatter.VerifySignature (SignedHashValue, Convert.FromBase64String (digest)) ? null : "Digest Not Verified";
+				RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)cert.PublicKey;
+				byte[] plainText = System.Text.Encoding.GetEncoding (1250).GetBytes (message);
+				var sha1 = new SHA1CryptoServiceProvider ();
+				byte[] hash = sha1.ComputeHash (plainText);
+				RSAPKCS1SignatureDeformatter rsaDeformatter = new RSAPKCS1SignatureDeformatter (rsa);
+				rsaDeformatter.SetHashAlgorithm ("SHA1");
+				return rsaDeformatter.VerifySignature (hash, Convert.FromBase64String (digest)) ? null : "Digest Not Verified";
 			}
 			catch (Exception e) {
 				return e.Message;
