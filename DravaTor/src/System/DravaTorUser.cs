@@ -771,20 +771,20 @@ namespace System
 			}
 			else
 			{
-				bool flag = false;
+				bool alternate = false;
 				foreach (DataRow row in value.Rows)
 				{
 					sb.Append("<tr>");
 					for (int i=0; i<columnNames.Length; i++) if (columnExists[i])
 					{
-						sb.Append("<td valign=\"top\" class=\"fdvc" + (flag ? "2" : "") + "\"");
+						sb.Append("<td valign=\"top\" class=\"fdvc" + (alternate ? "2" : "") + "\"");
 						if (cells[i] != null) sb.Append(" align=\"" + cells[i] + "\"");
 						sb.Append(">");	// end td
 						sb.Append(encodeHtml ? HttpUtility.HtmlEncode(row[columnNames[i]].ToString()).Replace("\r\n", "<br>") : row[columnNames[i]]); // object is in all cases formatted as a string
 						sb.Append("</td>");
 					}
 					sb.Append("</tr>");
-					flag = !flag;
+					alternate = !alternate;
 				}
 			}
 			sb.Append("</table>");
@@ -889,20 +889,20 @@ namespace System
 			}
 			else
 			{
-				bool flag = false;
+				bool alternate = false;
 				foreach (DataRowView row in value)
 				{
 					sb.Append("<tr>");
 					for (int i=0; i<columnNames.Length; i++) if (columnExists[i])
 					{
-						sb.Append("<td valign=\"top\" class=\"fdvc" + (flag ? "2" : "") + "\"");
+						sb.Append("<td valign=\"top\" class=\"fdvc" + (alternate ? "2" : "") + "\"");
 						if (cells[i] != null) sb.Append(" align=\"" + cells[i] + "\"");
 						sb.Append(">");	// end td
 						sb.Append(encodeHtml ? HttpUtility.HtmlEncode(row[columnNames[i]].ToString()).Replace("\r\n", "<br>") : row[columnNames[i]]); // object is in all cases formatted as a string
 						sb.Append("</td>");
 					}
 					sb.Append("</tr>");
-					flag = !flag;
+					alternate = !alternate;
 				}
 			}
 			sb.Append("</table>");
@@ -1074,7 +1074,7 @@ namespace System
 					if (sb.Length == 2 && sb.ToString() == "\r\n" ||
 						paragraphs && (sb.Length == 1 && (sb.ToString() == "|" || sb.ToString() == "!")))
 					{
-						bool flag = false;
+						bool closed = false;
 						for (int j=open.Length-1; j>=0; j--)
 						{
 							if (open[j])
@@ -1082,10 +1082,10 @@ namespace System
 								st = st + ("</li>" + (styles[j] == 1 ? "</ul>" : "</ol>"));
 								open[j] = false;
 								styles[j] = 0;
-								flag = true;
+								closed = true;
 							}
 						}
-						if (!flag) st = str;
+						if (!closed) st = str;
 						else if (paragraphs) st += str;
 						star = 2;
 					}

@@ -1450,11 +1450,11 @@ list.Sort();
 Hashtable hash = Data.Hashtable(datatable);
 Hashtable hash2 = Data.Hashtable(datatable, "ng_jazyk", "pid");
 
-bool flag = false;
+bool isapiRewrite4 = false;
 if (File.Exists(dir + "Web.config") && Files.Read(dir + "Web.config").IndexOf("key=\"IsapiRewrite4\" value=\"True\"") != -1)
 	{
 	datatable.Columns.Add("ng_identifikator2");
-	flag = true;
+	isapiRewrite4 = true;
 	foreach (DataRow row in datatable.Rows)
 		row["ng_identifikator2"] = LongIdentifier(row["ng_identifikator"].ToString(), Parser.ToInt32(row["pid"]), hash);
 	}
@@ -1472,7 +1472,7 @@ foreach (string language in list)
 	{
 	list2 = Data.ArrayList(hash2, language, 0);
 	if (list2 != null)
-		WriteSiteMapItem(list2, hash2, view_history, urlprefix, language, flag, tw);
+		WriteSiteMapItem(list2, hash2, view_history, urlprefix, language, isapiRewrite4, tw);
 	}
 
 tw.WriteEndElement();
