@@ -93,8 +93,8 @@ namespace DravaTor
             int maxPolls = throwExceptionAfterNumberOfSeconds * 10;
             while (this.IsLocked())
             {
-                // A value of 0 or less never reaches maxPolls after the first wait, so the loop waits
-                // with no limit.
+                // A value of 0 throws at the first check; a negative value is never reached, so the
+                // loop waits with no limit.
                 if (polls == maxPolls)
                 {
                     this.user.InitDictionary();
